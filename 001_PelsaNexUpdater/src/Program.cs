@@ -61,6 +61,9 @@ class Program
             Log("用法: PelsaNex.Updater.exe --target <目标目录> --source <更新源目录> [--exe <主程序名>] [--wait-pid <进程ID>]");
             return 1;
         }
+        // 相对路径按当前目录解析：源文件的相对路径与重启时的程序路径都以绝对路径为准
+        sourceDir = Path.GetFullPath(sourceDir);
+        targetDir = Path.GetFullPath(targetDir);
 
         Log($"目标目录: {targetDir}");
         Log($"更新源: {sourceDir}");
@@ -285,6 +288,7 @@ internal class ManifestFileEntry
     public string Path { get; set; } = "";
     public string Md5 { get; set; } = "";
     public long Size { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("critical")]
     public bool IsCritical { get; set; }
 }
 

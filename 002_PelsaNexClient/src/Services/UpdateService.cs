@@ -535,7 +535,7 @@ public static class UpdateService
             var psi = new ProcessStartInfo
             {
                 FileName = updaterExe,
-                Arguments = $"--mode parent --app-dir \"{appDir}\" --temp-dir \"{tempDir}\" --pid {pid} --app-args \"{argsBase64}",
+                Arguments = $"--target \"{appDir}\" --source \"{tempDir}\" --wait-pid {pid} --restart-args \"{argsBase64}\"",
                 UseShellExecute = true,
                 WorkingDirectory = appDir!,    // 工作目录 = 安装目录
                 WindowStyle = ProcessWindowStyle.Hidden,

@@ -214,6 +214,7 @@ namespace PelsaNex.Client.Views
                             SetStatus(b.hu.diu());
 
                             // 启动外部更新器替换关键文件，然后重启
+                            File.WriteAllText(Path.Combine(stagingDir, "update_manifest.json"), System.Text.Json.JsonSerializer.Serialize(incResult.Manifest));
                             if (UpdateService.LaunchUpdaterAndRestart(stagingDir))
                             {
                                 Log(b.hu.div());
