@@ -526,7 +526,7 @@ public class ApiService
         catch (Exception ex) { return (false, null, api.dkt() + ex.Message); }
     }
 
-    public async void ReportStatsAsync(string eventType, string? eventData = null)
+    public async Task ReportStatsAsync(string eventType, string? eventData = null)
     {
         try
         {
@@ -536,7 +536,7 @@ public class ApiService
         catch (Exception) { /* silence */ }
     }
 
-    public async void ReportFunnelEventAsync(string eventType, string? eventData = null)
+    public async Task ReportFunnelEventAsync(string eventType, string? eventData = null)
     {
         try
         {

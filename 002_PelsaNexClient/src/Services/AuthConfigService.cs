@@ -62,13 +62,15 @@ public static class AuthConfigService
     {
         try
         {
-            // 旧版明文配置：读取后迁移为 DPAPI 格式并删除
+            // 旧版明文配置：读取后迁移为 DPAPI 格式
             var exeDir = AppDomain.CurrentDomain.BaseDirectory;
             var newConfig = Path.Combine(exeDir, "mjlconfig");
             if (File.Exists(newConfig))
             {
                 var json = File.ReadAllText(newConfig);
-                var cfg = JsonSerializer.Deserialize<AuthConfig>(json);
+                // 明文文件与 DPAPI 文件同名：不是 JSON 时就是已加密的配置，交给下面的 DPAPI 读取
+                AuthConfig? cfg = null;
+                try { cfg = JsonSerializer.Deserialize<AuthConfig>(json); } catch (JsonException) { }
                 if (cfg != null)
                 {
                     SavedUsername = cfg.Username;
@@ -76,8 +78,8 @@ public static class AuthConfigService
                     SavedToken = cfg.Token;
                     RememberMe = cfg.RememberMe;
                     AutoLogin = cfg.AutoLogin;
+                    // Save 以 DPAPI 格式覆盖同一个文件，明文即被替换
                     Save();
-                    try { File.Delete(newConfig); } catch { }
                     return;
                 }
             }

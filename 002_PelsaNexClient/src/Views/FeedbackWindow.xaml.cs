@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using PelsaNex.Client.Services;
+using PelsaNex.Services;
 
 namespace PelsaNex.Client.Views
 {

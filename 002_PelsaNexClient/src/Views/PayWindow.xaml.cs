@@ -95,7 +95,7 @@ public partial class PayWindow : Window
 
         // A reply without an order number also counts as failure; the timers are never started on
         // this path, so no polling or countdown happens.
-        if (!result.Success || string.IsNullOrEmpty(result.orderNo))
+        if (!result.ok || string.IsNullOrEmpty(result.orderNo))
         {
             QrBorder.Visibility = Visibility.Collapsed;
             PaidBtn.Visibility = Visibility.Collapsed;
@@ -116,11 +116,11 @@ public partial class PayWindow : Window
         _ = ApiService.Instance.ReportFunnelEventAsync("Click", _tier);
 
         // 下载并显示二维码图片
-        if (!string.IsNullOrEmpty(result.qrCodeUrl))
+        if (!string.IsNullOrEmpty(result.qrCode))
         {
             try
             {
-                var imageBytes = await _httpClient.GetByteArrayAsync(result.qrCodeUrl);
+                var imageBytes = await _httpClient.GetByteArrayAsync(result.qrCode);
                 var bitmap = new BitmapImage();
                 using (var stream = new MemoryStream(imageBytes))
                 {

@@ -10,6 +10,7 @@
 using System.Windows;
 using System.Windows.Media.Imaging;
 using PelsaNex.Client.Services;
+using PelsaNex.Services;
 
 namespace PelsaNex.Client.Views;
 

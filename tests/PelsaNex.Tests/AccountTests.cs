@@ -1,0 +1,43 @@
+using System.Text.Json;
+using PelsaNex.Client.Services;
+using Xunit;
+
+namespace PelsaNex.Tests;
+
+/// <summary>What sign-in and the server config rest on without WPF.</summary>
+public class AccountTests
+{
+    [Fact]
+    public void ConfigCacheDecryptsOnThisMachineAndRefusesATamperedCopy()
+    {
+        const string config = """{"items":[{"id":"1","type":"cmd","cmd":"ipconfig /flushdns"}]}""";
+        var cipher = ConfigSecurity.EncryptCache(config);
+
+        var bytes = Convert.FromBase64String(cipher);
+        // The last byte of the block before the last one flips the padding byte of the plain text.
+        bytes[^17] ^= 0x80;
+
+        Assert.Equal(config, ConfigSecurity.DecryptCache(cipher));
+        Assert.Null(ConfigSecurity.DecryptCache(Convert.ToBase64String(bytes)));
+    }
+
+    [Fact]
+    public void ConfigSignatureCheckRefusesEmptyAndForeignSignatures()
+    {
+        Assert.False(ConfigSecurity.VerifyRsaSignature("{}", ""));
+        Assert.False(ConfigSecurity.VerifyRsaSignature("{}", "not base64"));
+        Assert.False(ConfigSecurity.VerifyRsaSignature("{}", Convert.ToBase64String(new byte[256])));
+    }
+
+    [Fact]
+    public void RememberedTokenIsReadFromAPlainConfigBesideTheProgram()
+    {
+        // A plain (older) config beside the program is read once, on first use of the class.
+        var path = Path.Combine(AppContext.BaseDirectory, "mjlconfig");
+        File.WriteAllText(path, JsonSerializer.Serialize(new { Username = "alice", Token = "tok-9", RememberMe = true, AutoLogin = true }));
+
+        Assert.Equal("tok-9", AuthConfigService.SavedToken);
+        Assert.Equal("alice", AuthConfigService.SavedUsername);
+        Assert.True(AuthConfigService.AutoLogin);
+    }
+}
