@@ -15,6 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using PelsaNex.Client.Services;
+using PelsaNex.Services;
 
 namespace PelsaNex.Client.Views
 {
@@ -432,6 +433,12 @@ namespace PelsaNex.Client.Views
 
         private void WriteLine(string msg)
         {
+            // 当前步骤显示在进度区；优化主体在后台线程，经 Dispatcher 回到界面线程
+            Dispatcher.BeginInvoke(() =>
+            {
+                ProgressSection.Visibility = Visibility.Visible;
+                CurrentStepText.Text = msg;
+            });
         }
 
         private static bool TryParseDwordValue(string? text, out uint value)
@@ -457,8 +464,20 @@ namespace PelsaNex.Client.Views
             return uint.TryParse(text, out value);
         }
 
+        private static readonly object _fileLogLock = new();
+
         private void WriteFileLog(string msg)
         {
+            try
+            {
+                var logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppConstants.AppDataFolder);
+                lock (_fileLogLock)
+                {
+                    Directory.CreateDirectory(logDir);
+                    File.AppendAllText(Path.Combine(logDir, "optimize.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {msg}{Environment.NewLine}");
+                }
+            }
+            catch { }
         }
 
 
