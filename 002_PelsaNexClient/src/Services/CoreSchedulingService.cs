@@ -17,6 +17,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using PelsaNex.Client.Views;
+using PelsaNex.Client.ViewModels;
 using System.Text.Json;
 using System.Windows.Threading;
 

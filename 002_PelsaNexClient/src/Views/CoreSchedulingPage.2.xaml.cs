@@ -21,6 +21,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using PelsaNex.Client.Services;
+using PelsaNex.Client.ViewModels;
 
 namespace PelsaNex.Client.Views
 {
@@ -279,6 +280,7 @@ namespace PelsaNex.Client.Views
 
         private void InitCcdGameList()
         {
+            CcdGameList.ItemsSource = _manualGames;
         }
 
         private void RefreshCcdProcList()
@@ -618,6 +620,7 @@ namespace PelsaNex.Client.Views
 
         private void AddWatchdogLog(string message)
         {
+            CoreSchedulingService.Instance.AddWatchdogLog(message);
         }
 
         /// <summary>

@@ -9,6 +9,8 @@
  * fields or the CCD field, depending on _currentMode.
  */
 using PelsaNex.Client.Services;
+using PelsaNex.Client.Infrastructure;
+using PelsaNex.Client.ViewModels;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -28,7 +30,7 @@ namespace PelsaNex.Client.Views
 {
     public partial class CoreSchedulingPage : UserControl
     {
-        private static async Task<BitmapSource> LoadGameIconAsync(string url)
+        internal static async Task<BitmapSource> LoadGameIconAsync(string url)
         {
             if (string.IsNullOrEmpty(url)) return null;
             if (_iconCache.TryGetValue(url, out var cached)) return cached;
@@ -242,6 +244,10 @@ namespace PelsaNex.Client.Views
 
         private void SchedGameCard_Click(object sender, MouseButtonEventArgs e)
         {
+            // 点击游戏卡片展开或收起其详情
+            var detail = FindDetailPanel((DependencyObject)sender);
+            if (detail != null)
+                detail.Visibility = detail.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
         }
 
         /// <summary>

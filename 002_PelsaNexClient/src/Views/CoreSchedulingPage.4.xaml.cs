@@ -116,6 +116,13 @@ namespace PelsaNex.Client.Views
 
         private void ModeCcdBtn_Click(object sender, RoutedEventArgs e) => SwitchMode(SchedulerMode.Ccd);
 
+        /// <summary>分段选择：第一项为 CCD 调度，第二项为手动调度。</summary>
+        private void SchedulerModeControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!_initialized) return;
+            SwitchMode(SchedulerModeControl.SelectedIndex == 0 ? SchedulerMode.Ccd : SchedulerMode.Manual);
+        }
+
         private void SwitchMode(SchedulerMode mode)
         {
             _currentMode = mode;

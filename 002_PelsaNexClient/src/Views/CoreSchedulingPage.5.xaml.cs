@@ -27,6 +27,9 @@ namespace PelsaNex.Client.Views
             Ccd = 5
         }
 
+        /// <summary>看门狗定时器：每次触发执行一轮检查与重绑。</summary>
+        private void Watchdog_Tick(object? sender, EventArgs e) => ProcessWatchdog_CheckAndApply();
+
         private async void ProcessWatchdog_CheckAndApply()
         {
             CoreSchedulingService service = CoreSchedulingService.Instance;
@@ -86,19 +89,19 @@ namespace PelsaNex.Client.Views
                                 service.TryGetPriorityIndexes(processName, out var priorityIndexes);
                                 // All-zero indexes with no stored entry count as unset and get the
                                 // defaults (1, 2, 0). A stored all-zero entry is kept as it is.
-                                if (priorityIndexes.MemIndex == 0 && priorityIndexes.NetIndex == 0 && priorityIndexes.GpuIndex == 0 && !service.ContainsPriorityIndexes(processName))
+                                if (priorityIndexes.proc == 0 && priorityIndexes.mem == 0 && priorityIndexes.net == 0 && !service.ContainsPriorityIndexes(processName))
                                 {
                                     priorityIndexes = (1, 2, 0);
                                 }
-                                ProcessPriorityClass priority = CoreSchedulingService.IndexToPriority(priorityIndexes.MemIndex);
+                                ProcessPriorityClass priority = CoreSchedulingService.IndexToPriority(priorityIndexes.proc);
                                 if (CoreSchedulingService.IsAntiCheatGame(processName))
                                 {
                                     priority = ProcessPriorityClass.Normal;
                                 }
                                 // A net index of 0 becomes 4. With the defaults (1, 2, 0),
                                 // memIndex is 2 and gpuIndex is 0.
-                                int memIndex = ((priorityIndexes.NetIndex == 0) ? 4 : priorityIndexes.NetIndex);
-                                int gpuIndex = ((priorityIndexes.GpuIndex == 0) ? 0 : priorityIndexes.GpuIndex);
+                                int memIndex = ((priorityIndexes.mem == 0) ? 4 : priorityIndexes.mem);
+                                int gpuIndex = ((priorityIndexes.net == 0) ? 0 : priorityIndexes.net);
                                 // The shared cancellation token source lets the service cancel an
                                 // in-flight bind. The result Kind selects between recording
                                 // success and logging failure.

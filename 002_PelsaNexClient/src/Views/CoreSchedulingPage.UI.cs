@@ -9,6 +9,7 @@
  * two-second DispatcherTimer that StartAutoDetect creates once and StopAutoDetect discards.
  */
 using PelsaNex.Client.Services;
+using PelsaNex.Client.Infrastructure;
 using PelsaNex.Client.Views;
 using HandyControl.Controls;
 using System;

@@ -21,6 +21,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using PelsaNex.Client.Services;
+using PelsaNex.Client.Infrastructure;
+using PelsaNex.Client.ViewModels;
 
 namespace PelsaNex.Client.Views
 {
@@ -33,7 +35,7 @@ namespace PelsaNex.Client.Views
         private readonly ObservableCollection<PresetItem> _presetRecommends = new();
         private List<GlobalGamePresetDto> _globalPresets = new();
         private readonly HashSet<string> _autoBoundProcs = new();
-        private Dictionary<int, (TimeSpan, DateTime)> _lastProcCpuSample = new();
+        private Dictionary<int, (TimeSpan total, DateTime time)> _lastProcCpuSample = new();
         /// <summary>
         /// Parallel to _coreBoxBits: the check box at index i stands for the thread bit at the same
         /// index, and GetSelectedMask relies on both lists being filled in step.
@@ -60,7 +62,6 @@ namespace PelsaNex.Client.Views
         {
             InitializeComponent();
             Loaded += CoreSchedulingPage_Loaded;
-            Unloaded += CoreSchedulingPage_Unloaded;
             IsVisibleChanged += CoreSchedulingPage_IsVisibleChanged;
 
             var service = CoreSchedulingService.Instance;
@@ -234,6 +235,7 @@ namespace PelsaNex.Client.Views
             if (firstPCores != 0)
                 _presetRecommends.Add(new PresetItem { Name = "前 4 大核", Mask = firstPCores, CoreText = "P x4" });
 
+            PresetRecList.ItemsSource = _presetRecommends;
             // Saved presets are loaded from file after the built-in recommendations are in place.
             CoreSchedulingService.Instance.LoadPresetsFromFile();
         }
@@ -274,6 +276,9 @@ namespace PelsaNex.Client.Views
             UpdateCpuStatus();
             UpdateSchedProcessList();
         }
+
+        /// <summary>XAML 中页面的 Unloaded 事件。</summary>
+        private void Host_Unloaded(object sender, RoutedEventArgs e) => CoreSchedulingPage_Unloaded(sender, e);
 
         /// <summary>
         /// The timers are set to null after stopping, so the null checks in the visibility and load
@@ -323,13 +328,10 @@ namespace PelsaNex.Client.Views
 
         private void OnPresetsChanged(object? sender, EventArgs e)
         {
-            Dispatcher.BeginInvoke(new Action(() => { }));
+            Dispatcher.BeginInvoke(new Action(() => MyPresetList.ItemsSource = CoreSchedulingService.Instance.MyPresets.ToList()));
         }
 
-        private void OnWatchdogLogUpdated(object? sender, string message)
-        {
-            Dispatcher.BeginInvoke(new Action(() => { }));
-        }
+        private void OnWatchdogLogUpdated(object? sender, string message) => OnAutoLogUpdated(sender, message);
 
         /// <summary>
         /// The timestamp is taken when the posted action runs on the UI thread, not when the

@@ -278,7 +278,7 @@ namespace PelsaNex.Client.Views
                 VerticalAlignment = VerticalAlignment.Top,
                 Background = Brushes.Transparent,
                 CornerRadius = new CornerRadius(0, 0, 2, 2),
-                Tag = ""
+                Tag = b.hu.bcz()
             };
             grid.Children.Add(topBar);
 
@@ -298,7 +298,7 @@ namespace PelsaNex.Client.Views
                 FontSize = 6,
                 FontWeight = FontWeights.Bold,
                 HorizontalAlignment = HorizontalAlignment.Center,
-                Tag = ""
+                Tag = b.hu.bdb()
             };
             stack.Children.Add(threadLabel);
 
@@ -316,7 +316,7 @@ namespace PelsaNex.Client.Views
             var root = new Grid { Width = size, Height = size };
             var brush = new SolidColorBrush(isE ? Color.FromRgb(14, 116, 144) : Color.FromRgb(75, 123, 191));
 
-            var canvas = new Canvas { Width = size, Height = size, Tag = "" };
+            var canvas = new Canvas { Width = size, Height = size, Tag = b.hu.bdc() };
             double scale = size / 24.0;
 
             var body = new Rectangle
