@@ -14,6 +14,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Input;
+using PelsaNex.Client.Resources;
 using PelsaNex.Client.Services;
 
 namespace PelsaNex.Client.Views;
