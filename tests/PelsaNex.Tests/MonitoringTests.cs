@@ -1,0 +1,56 @@
+using System.IO.MemoryMappedFiles;
+using System.Text;
+using PelsaNex.Client.Services;
+using Xunit;
+
+namespace PelsaNex.Tests;
+
+/// <summary>The system overview's readings that need no Windows.</summary>
+public class MonitoringTests
+{
+    [Fact]
+    public void OverviewReadsTheSystemDriveAndUptimeAndMarksMissingSensorsUnavailable()
+    {
+        SystemInfoService.RefreshDynamic();
+
+        Assert.True(SystemInfoService.DiskFreeBytes > 0);
+        Assert.EndsWith(" GB", SystemInfoService.DiskInfo);
+        Assert.StartsWith("已运行 ", SystemInfoService.Uptime);
+        // No sensor library reads this machine's hardware, so the page shows the temperature as unavailable.
+        Assert.Equal(-1, SystemInfoService.CpuTemp);
+    }
+
+    [Fact]
+    public void AfterburnerSharedMemoryGivesTheFirstGpusTemperatureUsageAndDriver()
+    {
+        const int header = 32, entry = 1324, gpuEntry = 1304;
+        using var mmf = MemoryMappedFile.CreateNew(null, header + 3 * entry + gpuEntry);
+        using var view = mmf.CreateViewAccessor();
+        view.Write(0, 0x4D41484Du);
+        view.Write(4, 0x00020000u);
+        view.Write(8, header);
+        view.Write(12, 3);
+        view.Write(16, entry);
+        view.Write(24, 1);
+        view.Write(28, gpuEntry);
+        void Entry(int i, string name, float value, uint gpu)
+        {
+            long at = header + (long)i * entry;
+            var bytes = Encoding.ASCII.GetBytes(name);
+            view.WriteArray(at, bytes, 0, bytes.Length);
+            view.Write(at + 1300, value);
+            view.Write(at + 1316, gpu);
+        }
+        Entry(0, "GPU temperature", 71f, 1);
+        Entry(1, "GPU temperature", 64f, 0);
+        Entry(2, "GPU usage", 93f, 0);
+        var driver = Encoding.ASCII.GetBytes("566.36");
+        view.WriteArray(header + 3 * entry + 3 * 260, driver, 0, driver.Length);
+
+        var info = MsiAfterburnerHelper.Parse(view);
+
+        Assert.Equal((64f, 93f, "566.36"), (info!.Value.Temp, info.Value.Usage, info.Value.Driver));
+        view.Write(0, 0u);
+        Assert.Null(MsiAfterburnerHelper.Parse(view));
+    }
+}
