@@ -14,8 +14,9 @@ public class SegmentedControl : ListBox
 {
     public SegmentedControl()
     {
-        ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(UniformGrid), "Panel"));
-        ItemsPanel.VisualTree.SetValue(UniformGrid.RowsProperty, 1);
+        var panel = new FrameworkElementFactory(typeof(UniformGrid));
+        panel.SetValue(UniformGrid.RowsProperty, 1);
+        ItemsPanel = new ItemsPanelTemplate(panel);
     }
 
     protected override DependencyObject GetContainerForItemOverride() => new SegmentedItem();
@@ -49,9 +50,13 @@ public static class BackgroundSwitchElement
     public static void SetMouseDownBackground(DependencyObject element, Brush value) => element.SetValue(MouseDownBackgroundProperty, value);
     public static Brush GetMouseDownBackground(DependencyObject element) => (Brush)element.GetValue(MouseDownBackgroundProperty);
 
+    private static readonly DependencyProperty HookedProperty = DependencyProperty.RegisterAttached(
+        "Hooked", typeof(bool), typeof(BackgroundSwitchElement));
+
     private static void OnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not Control control || e.OldValue != null) return;
+        if (d is not Control control || (bool)control.GetValue(HookedProperty)) return;
+        control.SetValue(HookedProperty, true);
         control.MouseEnter += (_, _) => Switch(control, GetMouseHoverBackground(control));
         control.MouseLeave += (_, _) => Switch(control, null);
         control.PreviewMouseLeftButtonDown += (_, _) => Switch(control, GetMouseDownBackground(control));

@@ -118,8 +118,10 @@ public class InterruptIsolationTests
     [Fact]
     public void InterruptCoresThatScheduledProcessesUseAreConflicts()
     {
+        var scheduled = new Dictionary<string, ulong>(SchedulerService.ProcessMasks);
         try
         {
+            SchedulerService.ProcessMasks.Clear();
             SchedulerService.ProcessMasks["game"] = 0x6;
             InterruptIsolationService.SetMaskForCategory(AppConstants.CatNic, 0x3);
 
@@ -127,7 +129,8 @@ public class InterruptIsolationTests
         }
         finally
         {
-            SchedulerService.ProcessMasks.Remove("game");
+            SchedulerService.ProcessMasks.Clear();
+            foreach (var kv in scheduled) SchedulerService.ProcessMasks[kv.Key] = kv.Value;
             Reset();
         }
     }
