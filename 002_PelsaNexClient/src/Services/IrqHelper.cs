@@ -99,21 +99,11 @@ public static class IrqHelper
     }
 
     public static bool SetIrqAffinity(string instanceId, ulong mask, out string? error)
-    {
-        try
+        => Write(EnumRoot + instanceId + AffinityPolicy, out error, key =>
         {
-            using var key = Registry.LocalMachine.CreateSubKey(EnumRoot + instanceId + AffinityPolicy);
             key.SetValue("DevicePolicy", IrqPolicySpecifiedProcessors, RegistryValueKind.DWord);
             key.SetValue("AssignmentSetOverride", BitConverter.GetBytes(mask), RegistryValueKind.Binary);
-            error = null;
-            return true;
-        }
-        catch (Exception ex)
-        {
-            error = ex.Message;
-            return false;
-        }
-    }
+        });
 
     public static void ClearIrqAffinity(string instanceId)
     {
@@ -134,20 +124,8 @@ public static class IrqHelper
     }
 
     public static bool SetDevicePriority(string instanceId, int priority, out string? error)
-    {
-        try
-        {
-            using var key = Registry.LocalMachine.CreateSubKey(EnumRoot + instanceId + AffinityPolicy);
-            key.SetValue("DevicePriority", priority, RegistryValueKind.DWord);
-            error = null;
-            return true;
-        }
-        catch (Exception ex)
-        {
-            error = ex.Message;
-            return false;
-        }
-    }
+        => Write(EnumRoot + instanceId + AffinityPolicy, out error,
+            key => key.SetValue("DevicePriority", priority, RegistryValueKind.DWord));
 
     public static void ClearDevicePriority(string instanceId)
     {
@@ -168,20 +146,8 @@ public static class IrqHelper
     }
 
     public static bool SetMsiMode(string instanceId, bool enabled, out string? error)
-    {
-        try
-        {
-            using var key = Registry.LocalMachine.CreateSubKey(EnumRoot + instanceId + MsiProperties);
-            key.SetValue("MSISupported", enabled ? 1 : 0, RegistryValueKind.DWord);
-            error = null;
-            return true;
-        }
-        catch (Exception ex)
-        {
-            error = ex.Message;
-            return false;
-        }
-    }
+        => Write(EnumRoot + instanceId + MsiProperties, out error,
+            key => key.SetValue("MSISupported", enabled ? 1 : 0, RegistryValueKind.DWord));
 
     public static void ClearMsiMode(string instanceId)
     {
@@ -196,6 +162,22 @@ public static class IrqHelper
         var (exitCode, output) = CommandRunner.Run("pnputil.exe", "/restart-device", instanceId);
         error = exitCode == 0 ? null : output.Trim();
         return exitCode == 0;
+    }
+
+    private static bool Write(string path, out string? error, Action<RegistryKey> write)
+    {
+        try
+        {
+            using var key = Registry.LocalMachine.CreateSubKey(path);
+            write(key);
+            error = null;
+            return true;
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            return false;
+        }
     }
 
     private static void DeleteValues(string path, params string[] names)
