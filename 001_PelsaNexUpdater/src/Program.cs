@@ -288,7 +288,6 @@ internal class ManifestFileEntry
     public string Path { get; set; } = "";
     public string Md5 { get; set; } = "";
     public long Size { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("critical")]
     public bool IsCritical { get; set; }
 }
 

@@ -4,8 +4,6 @@ namespace PelsaNex.Client.Services;
 
 internal static class api
 {
-    public static string CheckUpdateAsync() => nameof(CheckUpdateAsync);
-    public static string GetGlobalGamePresetsAsync() => nameof(GetGlobalGamePresetsAsync);
     public static string azg() => nameof(azg);
     public static string azh() => nameof(azh);
     public static string azj() => nameof(azj);
