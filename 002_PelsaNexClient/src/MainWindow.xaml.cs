@@ -6,7 +6,8 @@
  * window starts loading system info in the background, subscribes to ApiService events, starts the
  * heartbeat and defers the welcome or update notes. Every forced sign-out clears and saves the
  * stored token before exiting or reopening LoginWindow, and closing the window tears down the tray
- * icon and the scheduling services before ending the process.
+ * icon and the scheduling services before ending the process (after a sign-out that reopened
+ * LoginWindow, the process goes on with it).
  */
 using System;
 using System.Diagnostics;
@@ -226,11 +227,13 @@ namespace PelsaNex.Client
                 return;
             }
             // Each cleanup step sits in its own try, so a failure in one does not skip the others.
-            // Environment.Exit then ends the process at once with code 0.
+            // Unless a sign-out has just opened LoginWindow, Environment.Exit then ends the process
+            // at once with code 0; after a sign-out the process goes on with the login window.
+            _heartbeatTimer?.Stop();
             RemoveTrayIcon();
             try { InterruptIsolationService.Disable(false, false); } catch { }
             try { CoreSchedulingPage.StopAllScheduling(); } catch { }
-            Environment.Exit(0);
+            if (!Application.Current.Windows.OfType<LoginWindow>().Any()) Environment.Exit(0);
         }
 
         private void InitTrayIcon()
@@ -679,7 +682,7 @@ namespace PelsaNex.Client
                         Application.Current.Shutdown();
                     }));
                 };
-                ApiService.Instance.OnMaintenance += (msg) =>
+                Action<string> onMaintenance = (msg) =>
                 {
                     // 收到维护通知，清除登录状态并返回登录窗口
                     Dispatcher.Invoke(new Action(() =>
@@ -692,6 +695,8 @@ namespace PelsaNex.Client
                         this.Close();
                     }));
                 };
+                ApiService.Instance.OnMaintenance += onMaintenance;
+                Closed += (_, _) => ApiService.Instance.OnMaintenance -= onMaintenance;
                 ApiService.Instance.OnMaintenancePending += (msg) =>
                 {
                     // 维护预告，仅提示
