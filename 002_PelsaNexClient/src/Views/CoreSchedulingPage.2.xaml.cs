@@ -409,7 +409,7 @@ namespace PelsaNex.Client.Views
             {
                 var selected = ProcessSelect.SelectedItem?.ToString() ?? string.Empty;
                 // Placeholder entries and an empty selection are rejected before any binding.
-                if (selected == "请先选择要绑定的进程" || selected == "当前没有検出到进程" || string.IsNullOrEmpty(selected))
+                if (selected == "请先选择要绑定的进程" || selected == "当前没有検出到进程" || selected.StartsWith("-- ") || string.IsNullOrEmpty(selected))
                 {
                     System.Windows.MessageBox.Show("请先启动游戏或从列表中选择一个进程！", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
@@ -417,9 +417,12 @@ namespace PelsaNex.Client.Views
                 procName = selected;
                 // Strips the display suffixes: "game [当前运行]" becomes "game", and "game.exe (动态监控)"
                 // becomes "game". A suffix found at index 0 is not cut, because the check is > 0.
+                // A game list entry "game.exe | name" becomes "game".
                 int noteIdx = selected.IndexOf(" [当前运行]");
                 if (noteIdx > 0) procName = selected.Substring(0, noteIdx);
                 procName = procName.Replace(".exe (动态监控)", string.Empty);
+                int exeIdx = procName.IndexOf(" | ");
+                if (exeIdx > 0) procName = procName.Substring(0, exeIdx).Replace(".exe", string.Empty, StringComparison.OrdinalIgnoreCase);
             }
 
             // This branch always returns, so manual mode never reaches the shared binding path
@@ -557,7 +560,7 @@ namespace PelsaNex.Client.Views
                 {
                     // Uses the selected CCD's mask when that index exists, otherwise all cores.
                     // With one CCD and _selectedCcd 1, AllCoreMask is used.
-                    mask = _topo.CcdMasks.Count > _selectedCcd
+                    mask = _selectedCcd >= 0 && _topo.CcdMasks.Count > _selectedCcd
                         ? _topo.CcdMasks[_selectedCcd]
                         : _topo.AllCoreMask;
                 }

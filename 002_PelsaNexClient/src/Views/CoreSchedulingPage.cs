@@ -55,15 +55,20 @@ namespace PelsaNex.Client.Views
         private SchedulerMode _currentMode = SchedulerMode.Auto;
 
         /// <summary>
-        /// Service handlers are attached once per page instance here and detached in the Unloaded
-        /// handler.
+        /// Service handlers are attached on every Loaded (AttachServiceHandlers) and detached in
+        /// the Unloaded handler, because MainWindow reuses one page instance.
         /// </summary>
         public CoreSchedulingPage()
         {
             InitializeComponent();
             Loaded += CoreSchedulingPage_Loaded;
             IsVisibleChanged += CoreSchedulingPage_IsVisibleChanged;
+        }
 
+        /// <summary>Detaches first, so a repeated Loaded never attaches a handler twice.</summary>
+        private void AttachServiceHandlers()
+        {
+            DetachServiceHandlers();
             var service = CoreSchedulingService.Instance;
             service.BoundPidsChanged += OnBoundPidsChanged;
             service.WatchdogMasksChanged += OnWatchdogMasksChanged;
@@ -281,20 +286,21 @@ namespace PelsaNex.Client.Views
         private void Host_Unloaded(object sender, RoutedEventArgs e) => CoreSchedulingPage_Unloaded(sender, e);
 
         /// <summary>
-        /// The timers are set to null after stopping, so the null checks in the visibility and load
-        /// handlers skip them from then on.
+        /// The timers are only stopped, so the visibility and load handlers start them again when
+        /// the page comes back.
         /// </summary>
         private void CoreSchedulingPage_Unloaded(object sender, RoutedEventArgs e)
         {
             _cpuUsageTimer?.Stop();
-            _cpuUsageTimer = null;
             _autoDetectTimer?.Stop();
-            _autoDetectTimer = null;
             _procRefreshTimer?.Stop();
-            _procRefreshTimer = null;
             // Clears the cached process icons when the page leaves the tree.
             ProcIconCache.Clear();
+            DetachServiceHandlers();
+        }
 
+        private void DetachServiceHandlers()
+        {
             var service = CoreSchedulingService.Instance;
             service.BoundPidsChanged -= OnBoundPidsChanged;
             service.WatchdogMasksChanged -= OnWatchdogMasksChanged;
@@ -379,6 +385,7 @@ namespace PelsaNex.Client.Views
         {
             try
             {
+                AttachServiceHandlers();
                 _topo = CpuTopologyService.Current;
 
                 if (!_initialized)
