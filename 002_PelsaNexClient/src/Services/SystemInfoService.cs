@@ -1,13 +1,14 @@
 /*
  * The machine's hardware and live usage as static properties. LoadStaticInfo reads what does not
  * change from WMI (system, board, processor, video controller, memory modules, disks); it runs once
- * per process and later calls return at once. RefreshDynamic reads usage from MonitorService,
+ * per process, and a later call waits until that first load has finished. RefreshDynamic reads usage from MonitorService,
  * temperatures and the CPU clock from LibreHardwareMonitorHelper, and the system drive's space.
  * Each source sits in its own try, so a missing one leaves its values at their defaults: empty
  * text, 0, or -1 for a usage or temperature that could not be read.
  */
 using System.IO;
 using System.Management;
+using Microsoft.Win32;
 
 namespace PelsaNex.Client.Services;
 
@@ -55,10 +56,13 @@ public static class SystemInfoService
     {
         lock (_lock)
         {
-            if (_staticLoaded) return;
+            if (!_staticLoaded) ReadStaticInfo();
             _staticLoaded = true;
         }
+    }
 
+    private static void ReadStaticInfo()
+    {
         OsName = Environment.OSVersion.VersionString;
         OsVersion = Environment.OSVersion.Version.ToString();
         ForEach("SELECT Caption, Version, BuildNumber FROM Win32_OperatingSystem", o =>
@@ -91,7 +95,8 @@ public static class SystemInfoService
         // 多显卡时取显存最大的一块作为主显卡
         ForEach("SELECT Name, AdapterRAM, DriverVersion FROM Win32_VideoController", o =>
         {
-            long memMb = Number(o, "AdapterRAM") / (1024 * 1024);
+            long memBytes = VideoMemoryFromRegistry(Text(o, "Name"));
+            long memMb = (memBytes > 0 ? memBytes : Number(o, "AdapterRAM")) / (1024 * 1024);
             if (GpuName.Length == 0 || memMb > GpuMemoryMB)
             {
                 GpuName = Text(o, "Name");
@@ -112,11 +117,13 @@ public static class SystemInfoService
             if (speed > 0) MemorySpeed = $"{speed} MHz";
             MemoryType = Number(o, "SMBIOSMemoryType") switch
             {
-                20 => "DDR",
-                21 => "DDR2",
+                18 => "DDR",
+                19 => "DDR2",
                 24 => "DDR3",
                 26 => "DDR4",
+                30 => "LPDDR4",
                 34 => "DDR5",
+                35 => "LPDDR5",
                 _ => MemoryType,
             };
             return true;
@@ -177,6 +184,26 @@ public static class SystemInfoService
 
         var up = TimeSpan.FromMilliseconds(Environment.TickCount64);
         Uptime = $"已运行 {(int)up.TotalDays} 天 {up.Hours} 小时 {up.Minutes} 分";
+    }
+
+    /// <summary>
+    /// AdapterRAM is 32-bit and caps near 4 GB; the display class key holds the full size per
+    /// adapter. 0 when no adapter of that name has it.
+    /// </summary>
+    private static long VideoMemoryFromRegistry(string name)
+    {
+        try
+        {
+            using var cls = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
+            foreach (var sub in cls?.GetSubKeyNames().Where(n => n.All(char.IsDigit)) ?? [])
+            {
+                using var key = cls!.OpenSubKey(sub);
+                if (key?.GetValue("DriverDesc") as string == name && key.GetValue("HardwareInformation.qwMemorySize") is long size)
+                    return size;
+            }
+        }
+        catch { }
+        return 0;
     }
 
     private static void ForEach(string query, Func<ManagementBaseObject, bool> each)
