@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using PelsaNex.Client.Services;
 using Xunit;
@@ -32,12 +33,19 @@ public class AccountTests
     [Fact]
     public void RememberedTokenIsReadFromAPlainConfigBesideTheProgram()
     {
-        // A plain (older) config beside the program is read once, on first use of the class.
+        // A plain (older) config beside the program is read when the class loads its file.
         var path = Path.Combine(AppContext.BaseDirectory, "mjlconfig");
         File.WriteAllText(path, JsonSerializer.Serialize(new { Username = "alice", Token = "tok-9", RememberMe = true, AutoLogin = true }));
+        try
+        {
+            // The class loads once per process, on first use; loading again here keeps the test
+            // independent of which test used the class first.
+            typeof(AuthConfigService).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
 
-        Assert.Equal("tok-9", AuthConfigService.SavedToken);
-        Assert.Equal("alice", AuthConfigService.SavedUsername);
-        Assert.True(AuthConfigService.AutoLogin);
+            Assert.Equal("tok-9", AuthConfigService.SavedToken);
+            Assert.Equal("alice", AuthConfigService.SavedUsername);
+            Assert.True(AuthConfigService.AutoLogin);
+        }
+        finally { AuthConfigService.Clear(); }
     }
 }

@@ -1,11 +1,15 @@
+using System.Text.Json;
 using PelsaNex.Client.Services;
+using PelsaNex.Client.Views;
+using PelsaNex.Services;
 using Xunit;
 
 namespace PelsaNex.Tests;
 
 /// <summary>
-/// The account, payment, feedback, home and report jobs through ApiService, against the fake
-/// server. Paths and the auth scheme are the keys the client's api holder gives.
+/// The account (sign-in, sign-up, password reset, profile), payment, optimization backup,
+/// feedback, home and report jobs through ApiService, against the fake server. Paths and the
+/// auth scheme are the keys the client's api holder gives.
 /// </summary>
 [Collection("server")]
 public class ApiServiceTests(FakeServer server)
@@ -39,6 +43,92 @@ public class ApiServiceTests(FakeServer server)
         Assert.False(ok);
         Assert.Null(token);
         Assert.Equal("密码错误", msg);
+    }
+
+    [Fact]
+    public async Task SignUpAndPasswordResetSendTheirFieldsAndReportTheServersAnswer()
+    {
+        server.Reply("/dnw", 200, """{"ok":true,"devCode":"123456"}""");
+        server.Reply("/dnm", 200, """{"ok":true,"token":"tok-new"}""");
+        server.Reply("/dlf", 200, """{"ok":true,"devCode":"654321"}""");
+        server.Reply("/dnv", 200, """{"ok":false,"msg":"验证码错误"}""");
+
+        var (codeSent, devCode, _) = await Api.SendRegisterCodeAsync("bob@example.com");
+        var (registered, _) = await Api.RegisterAsync("bob", "pw-1", "Bob", "bob@example.com", devCode);
+        var (resetCodeSent, resetCode, _) = await Api.ForgotPasswordAsync("bob");
+        var (reset, resetMsg) = await Api.ResetPasswordAsync("bob", "000000", "pw-2");
+
+        Assert.True(codeSent);
+        Assert.Contains("\"email\":\"bob@example.com\"", server.RequestsTo("/dnw").Last().Body);
+        Assert.True(registered);
+        Assert.Contains("\"code\":\"123456\"", server.RequestsTo("/dnm").Last().Body);
+        // The new account's token goes with the calls after sign-up.
+        Assert.Equal("dni tok-new", server.RequestsTo("/dlf").Last().Authorization);
+        Assert.True(resetCodeSent);
+        Assert.Equal("654321", resetCode);
+        Assert.False(reset);
+        Assert.Equal("验证码错误", resetMsg);
+        Assert.Contains("\"newPassword\":\"pw-2\"", server.RequestsTo("/dnv").Last().Body);
+    }
+
+    [Fact]
+    public async Task ProfileListsGiftCardsActivatesOneAndChangesThePassword()
+    {
+        server.Reply("/dlj", 200, """{"cwm":true,"dll":[{"dlm":5,"dln":"extreme","dlp":24,"dlv":false}]}""");
+        server.Reply("/dkq", 200, """{"cwm":true,"dks":24}""");
+        server.Reply("/dkw", 200, """{"ok":false,"msg":"原密码错误"}""");
+
+        var (listed, cards, _) = await Api.GetMyGiftCardsAsync();
+        var card = Assert.Single(cards!);
+        var (activated, hours, _) = await Api.ActivateGiftCardAsync(card.Id, "FP");
+        var (changed, changeMsg) = await Api.ChangePasswordAsync("old-pw", "new-pw", "new-pw");
+
+        Assert.True(listed);
+        Assert.Equal((5, "extreme", 24), (card.Id, card.Tier, card.DurationHours));
+        Assert.True(activated);
+        Assert.Equal(24, hours);
+        Assert.Contains("\"machineId\":\"FP\"", Assert.Single(server.RequestsTo("/dkq5")).Body);
+        Assert.False(changed);
+        Assert.Equal("原密码错误", changeMsg);
+        Assert.Contains("\"oldPassword\":\"old-pw\"", server.RequestsTo("/dkw").Last().Body);
+    }
+
+    [Fact]
+    public async Task PayStatusIsUnpaidThenPaidAsTheServerSays()
+    {
+        server.Reply("/dnl", 200, """{"ok":true,"paid":false,"status":"pending"}""");
+        var first = await Api.QueryPayStatusAsync("P-2");
+        server.Reply("/dnl", 200, """{"ok":true,"paid":true,"status":"paid"}""");
+        var second = await Api.QueryPayStatusAsync("P-2");
+
+        Assert.Equal((true, false), (first.ok, first.paid));
+        Assert.Equal((true, true), (second.ok, second.paid));
+        Assert.Equal(2, server.RequestsTo("/dnlP-2").Length);
+    }
+
+    [Fact]
+    public async Task OptimizationBackupIsUploadedAndReadBackInTheFormThePageReads()
+    {
+        // As OptimizePage.EnsureBackupAsync serializes, uploads and downloads it.
+        var fingerprint = HardwareFingerprintHelper.GetFingerprint() ?? "";
+        var backupJson = JsonSerializer.Serialize(new List<BackupEntry> { new() { FullKey = @"HKCU\Control Panel\Mouse\MouseSpeed", Value = "1" } });
+        server.Reply("/doe", 200, """{"ok":true}""");
+        server.Reply("/dle", 200, JsonSerializer.Serialize(new { ok = true, data = backupJson }));
+
+        var (uploaded, _) = await Api.UploadBackupAsync(Sk.ddx, backupJson, fingerprint);
+        var (downloaded, data, _) = await Api.DownloadBackupAsync(fingerprint);
+
+        Assert.True(uploaded);
+        using var upload = JsonDocument.Parse(Assert.Single(server.RequestsTo("/doe")).Body);
+        Assert.Equal(backupJson, upload.RootElement.GetProperty("data").GetString());
+        Assert.Equal(fingerprint, upload.RootElement.GetProperty("hardwareFingerprint").GetString());
+        Assert.True(downloaded);
+        Assert.Single(server.RequestsTo("/dle" + Uri.EscapeDataString(fingerprint)));
+        var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+        var resp = JsonSerializer.Deserialize<BackupResponse>(data!, options);
+        Assert.True(resp!.Ok);
+        var entry = Assert.Single(JsonSerializer.Deserialize<List<BackupEntry>>(resp.Data, options)!);
+        Assert.Equal((@"HKCU\Control Panel\Mouse\MouseSpeed", "1", "String"), (entry.FullKey, entry.Value, entry.Type));
     }
 
     [Fact]
@@ -119,6 +209,7 @@ public class ApiServiceTests(FakeServer server)
         server.Reply("/dlw", 200, $$"""{"dlx":"{{payload}}","dly":"{{Convert.ToBase64String(new byte[256])}}"}""");
         var tampered = await Api.GetOptConfigAsync("refused-tampered");
 
+        Assert.Single(server.RequestsTo("/dlwrefused-unsigned"));
         Assert.False(unsigned.ok);
         Assert.Null(unsigned.content);
         Assert.False(tampered.ok);

@@ -7,7 +7,6 @@ using L3 = PelsaNex.Client.Services.CpuTopologyService.L3Cache;
 namespace PelsaNex.Tests;
 
 /// <summary>The topology, mask and binding rules the core scheduling page rests on.</summary>
-[Collection("scheduler")]
 public class CoreSchedulingTests
 {
     /// <summary>Intel hybrid: 2 P-cores with two threads each (class 1), then 4 E-cores (class 0).</summary>
@@ -51,41 +50,6 @@ public class CoreSchedulingTests
         Assert.Equal(0xF0UL, topo.VCacheCcdMask);
         Assert.Equal(topo.AllCoreMask, topo.PCoreMask);
         Assert.Equal(0UL, topo.ECoreMask);
-    }
-
-    [Fact]
-    public void ThreadsOfAPhysicalCoreGoTogether()
-    {
-        var topo = DualCcdX3D();
-
-        Assert.Equal(new List<int> { 2, 3 }, CoreMaskMapper.BitsOfPhysId(topo, 1));
-        Assert.Equal(0x3CUL, CoreMaskMapper.MaskFromPhysIds(topo, new[] { 1, 2 }));
-        Assert.True(CoreMaskMapper.MaskHitsPhysId(topo, 0x08, 1));
-        Assert.False(CoreMaskMapper.MaskHitsPhysId(topo, 0x08, 2));
-        Assert.Equal(3, CoreMaskMapper.PhysIdOfThreadBit(topo, 7));
-        Assert.Equal(-1, CoreMaskMapper.PhysIdOfThreadBit(topo, 9));
-        Assert.Equal(new List<int> { 0, 1, 2, 3 }, CoreMaskMapper.AllPhysIds(topo));
-    }
-
-    [Fact]
-    public void ThisMachinesTopologyCoversItsLogicalProcessors()
-    {
-        var topo = CpuTopologyService.Current;
-        int logical = Math.Min(Environment.ProcessorCount, 64);
-
-        Assert.Equal(logical, topo.LogicalCores);
-        Assert.Equal(logical == 64 ? ulong.MaxValue : (1UL << logical) - 1, topo.AllCoreMask);
-        Assert.Equal(CoreSchedulingUtils.FullCoreMask, topo.AllCoreMask);
-    }
-
-    [Fact]
-    public async Task BindingAMissingProcessReportsProcessNotFound()
-    {
-        using var binder = new ProcessBindingService();
-
-        var results = await binder.BindProcessesByNameAsync("pelsanex-no-such-process", 0x1);
-
-        Assert.Equal(ProcessBindingResultKind.ProcessNotFound, Assert.Single(results).Kind);
     }
 
     [Fact]

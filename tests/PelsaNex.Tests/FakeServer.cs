@@ -75,6 +75,3 @@ public sealed class FakeServer : IDisposable
 [CollectionDefinition("server")]
 public class ServerCollection : ICollectionFixture<FakeServer> { }
 
-/// <summary>Tests that change the scheduler's process list, which is shared by the whole process.</summary>
-[CollectionDefinition("scheduler")]
-public class SchedulerCollection { }

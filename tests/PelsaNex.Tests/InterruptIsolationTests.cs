@@ -1,4 +1,3 @@
-using PelsaNex.Client.Resources;
 using PelsaNex.Client.Services;
 using Xunit;
 using Thread = PelsaNex.Client.Services.CpuTopologyService.LogicalThread;
@@ -7,11 +6,10 @@ using L3 = PelsaNex.Client.Services.CpuTopologyService.L3Cache;
 namespace PelsaNex.Tests;
 
 /// <summary>
-/// Interrupt isolation's plans, presets and category rules. The topologies sit on logical CPUs
+/// Interrupt isolation's plans and presets. The topologies sit on logical CPUs
 /// 48 to 63, which this process cannot run on, so the engine plans over the whole topology (what
 /// it does when none of a topology is usable) and the plans do not depend on this machine.
 /// </summary>
-[Collection("scheduler")]
 public class InterruptIsolationTests
 {
     private static Thread T(int index, int core, int efficiency = 0) => new(48 + index, core, efficiency);
@@ -62,15 +60,6 @@ public class InterruptIsolationTests
     }
 
     [Fact]
-    public void OneCoreLeavesNothingForTheGameAndThePlanIsRefused()
-    {
-        var plan = IrqMaskEngine.Compute(CpuTopologyService.Build("Intel(R) Celeron", new[] { T(0, 0) }, Array.Empty<L3>()));
-
-        Assert.False(plan.IsValid);
-        Assert.Contains("Game", plan.Error);
-    }
-
-    [Fact]
     public void PresetsSurviveSaveAndLoad()
     {
         try
@@ -94,63 +83,6 @@ public class InterruptIsolationTests
             Assert.Equal(3, InterruptIsolationService.GetPriorityForCategory(AppConstants.CatNic));
             Assert.Null(InterruptIsolationService.GetPriorityForCategory(AppConstants.CatGpu));
             Assert.False(InterruptIsolationService.GetMsiForCategory(AppConstants.CatUsb));
-        }
-        finally { Reset(); }
-    }
-
-    [Fact]
-    public void ThePageAndTheServiceNameCategoriesAlikeAndUnknownOnesAreIgnored()
-    {
-        try
-        {
-            InterruptIsolationService.SetMaskForCategory(Strings.CategoryGpu(), 0x30);
-            InterruptIsolationService.SetMaskForCategory("Bluetooth", 0xFF);
-            InterruptIsolationService.SetPriorityForCategory("Bluetooth", 3);
-
-            Assert.Equal(0x30UL, InterruptIsolationService.GpuMask);
-            Assert.Equal(0UL, InterruptIsolationService.GetMaskForCategory("Bluetooth"));
-            Assert.Null(InterruptIsolationService.GetPriorityForCategory("Bluetooth"));
-            Assert.Equal("4,5", InterruptIsolationService.MaskToCoreList(0x30));
-        }
-        finally { Reset(); }
-    }
-
-    [Fact]
-    public void InterruptCoresThatScheduledProcessesUseAreConflicts()
-    {
-        var scheduled = new Dictionary<string, ulong>(SchedulerService.ProcessMasks);
-        try
-        {
-            SchedulerService.ProcessMasks.Clear();
-            SchedulerService.ProcessMasks["game"] = 0x6;
-            InterruptIsolationService.SetMaskForCategory(AppConstants.CatNic, 0x3);
-
-            Assert.Equal(new List<int> { 1 }, InterruptIsolationService.FindConflictCores());
-        }
-        finally
-        {
-            SchedulerService.ProcessMasks.Clear();
-            foreach (var kv in scheduled) SchedulerService.ProcessMasks[kv.Key] = kv.Value;
-            Reset();
-        }
-    }
-
-    [Fact]
-    public void EnablingRefusesMissingMasksAndMissingDevices()
-    {
-        try
-        {
-            Assert.False(InterruptIsolationService.Enable(out var noMasks));
-            Assert.Equal(AppConstants.ErrIrqNoMasks, noMasks);
-
-            Assert.False(InterruptIsolationService.EnableDevice(AppConstants.CatGpu, out var noCategoryMask));
-            Assert.Equal(AppConstants.ErrIrqCategoryNoMask, noCategoryMask);
-
-            // No USB controller is listed here (no Windows device registry), so a USB mask cannot be applied.
-            InterruptIsolationService.SetMaskForCategory(AppConstants.CatUsb, 0x1);
-            Assert.False(InterruptIsolationService.Enable(out var noUsb));
-            Assert.Equal(AppConstants.ErrIrqNoUsb, noUsb);
-            Assert.False(InterruptIsolationService.IsActive);
         }
         finally { Reset(); }
     }

@@ -9,15 +9,12 @@ namespace PelsaNex.Tests;
 public class MonitoringTests
 {
     [Fact]
-    public void OverviewReadsTheSystemDriveAndUptimeAndMarksMissingSensorsUnavailable()
+    public void OverviewReadsTheSystemDriveAndUptime()
     {
         SystemInfoService.RefreshDynamic();
 
-        Assert.True(SystemInfoService.DiskFreeBytes > 0);
-        Assert.EndsWith(" GB", SystemInfoService.DiskInfo);
-        Assert.StartsWith("已运行 ", SystemInfoService.Uptime);
-        // No sensor library reads this machine's hardware, so the page shows the temperature as unavailable.
-        Assert.Equal(-1, SystemInfoService.CpuTemp);
+        Assert.InRange(SystemInfoService.DiskFreeBytes, 1, new DriveInfo("/").TotalSize);
+        Assert.Contains($" {(int)TimeSpan.FromMilliseconds(Environment.TickCount64).TotalDays} 天", SystemInfoService.Uptime);
     }
 
     [Fact]

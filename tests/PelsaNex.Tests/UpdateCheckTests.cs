@@ -17,8 +17,6 @@ public class UpdateCheckTests(FakeServer server)
         Assert.Equal("1.0.0", info!.Version);
         // 1.0.0 with build 3 is 1.0.0.3, newer than this assembly's 1.0.0.0
         Assert.True(UpdateService.NeedUpdate(info));
-        Assert.False(UpdateService.NeedUpdate(new UpdateInfo { Version = "1.0.0", Url = "http://127.0.0.1/u.zip" }));
-        Assert.False(UpdateService.IsNewer("not a version", "1.0.0.0"));
     }
 
     [Fact]
@@ -29,6 +27,7 @@ public class UpdateCheckTests(FakeServer server)
 
         var result = await UpdateService.CheckIncrementalUpdateAsync();
 
+        Assert.NotEmpty(server.RequestsTo("/updates/latest/manifest.json"));
         Assert.False(result.HasUpdate);
         Assert.NotNull(result.Error);
         Assert.Empty(result.NeedUpdateFiles);

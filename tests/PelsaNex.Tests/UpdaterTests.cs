@@ -93,6 +93,41 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void CopiesNothingBeforeTheWaitedForProcessHasExited()
+    {
+        WriteSource("PelsaNex.dll", "new main");
+        var copied = Path.Combine(Target, "PelsaNex.dll");
+        var early = Path.Combine(_root, "copied-early");
+        // The client stands in as a process that, just before it exits, notes whether the update is already there.
+        var psi = new ProcessStartInfo("sh") { UseShellExecute = false };
+        foreach (var a in new[] { "-c", "sleep 4; [ -e \"$0\" ] && touch \"$1\"; exit 0", copied, early }) psi.ArgumentList.Add(a);
+        using var client = Process.Start(psi)!;
+
+        var (exit, _) = RunUpdater("--target", Target, "--source", Source, "--wait-pid", client.Id.ToString());
+
+        Assert.Equal(0, exit);
+        Assert.True(client.HasExited);
+        Assert.Equal("new main", File.ReadAllText(copied));
+        Assert.False(File.Exists(early));
+    }
+
+    [Fact]
+    public void SkipsAStagedFileWhosePathWouldLeaveTheTarget()
+    {
+        WriteSource("PelsaNex.dll", "new main");
+        // The updater reads '\' as a separator, so this name climbs out of the target.
+        WriteSource(@"..\evil.txt", "evil");
+
+        var (exit, log) = RunUpdater("--target", Target, "--source", Source);
+
+        Assert.Equal(0, exit);
+        Assert.True(File.Exists(Path.Combine(Target, "PelsaNex.dll")));
+        Assert.Equal(new[] { "PelsaNex.dll" }, Directory.GetFiles(Target).Select(Path.GetFileName));
+        Assert.False(File.Exists(Path.Combine(_root, "evil.txt")));
+        Assert.Contains("跳过非法路径", log);
+    }
+
+    [Fact]
     public void EndsWithExitCode1WithoutTargetOrSource()
     {
         Assert.Equal(1, RunUpdater("--source", Source).ExitCode);

@@ -34,25 +34,18 @@ public static class RegistryHelper
     };
 
     /// <summary>DWORD 文本：十进制，或以 0x 开头的十六进制。</summary>
-    internal static bool TryParseDword(string? text, out uint value)
+    private static bool TryParseDword(string? text, out uint value)
     {
         value = 0;
         if (string.IsNullOrWhiteSpace(text)) return false;
         text = text.Trim();
         if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
             return uint.TryParse(text[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value);
-        if (uint.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value)) return true;
-        // 负数按 32 位补码保存，例如 -1 即 0xFFFFFFFF
-        if (int.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int signed))
-        {
-            value = unchecked((uint)signed);
-            return true;
-        }
-        return false;
+        return uint.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value);
     }
 
     /// <summary>值的当前内容写成文本：DWORD/QWORD 为十进制，二进制为十六进制，多字符串逐行。</summary>
-    internal static string FormatValue(object value, RegistryValueKind kind) => kind switch
+    private static string FormatValue(object value, RegistryValueKind kind) => kind switch
     {
         RegistryValueKind.DWord => unchecked((uint)(int)value).ToString(CultureInfo.InvariantCulture),
         RegistryValueKind.QWord => unchecked((ulong)(long)value).ToString(CultureInfo.InvariantCulture),
