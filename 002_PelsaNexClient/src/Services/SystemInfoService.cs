@@ -1,8 +1,9 @@
 /*
  * The machine's hardware and live usage as static properties. LoadStaticInfo reads what does not
  * change from WMI (system, board, processor, video controller, memory modules, disks); it runs once
- * per process, and a later call waits until that first load has finished. RefreshDynamic reads usage from MonitorService,
- * temperatures and the CPU clock from LibreHardwareMonitorHelper, and the system drive's space.
+ * per process, and a later call waits until that first load has finished. RefreshDynamic reads
+ * usage from MonitorService, temperatures and the CPU clock from LibreHardwareMonitorHelper, and
+ * the system drive's space.
  * Each source sits in its own try, so a missing one leaves its values at their defaults: empty
  * text, 0, or -1 for a usage or temperature that could not be read.
  */
