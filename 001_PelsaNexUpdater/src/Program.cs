@@ -213,11 +213,11 @@ class Program
 
         Log($"\n复制完成: 成功 {copied} 个, 失败 {failed} 个, 安全跳过 {skipped} 个");
 
-        // 清理临时目录
+        // 清理临时目录；有文件复制失败时保留，失败的文件不随之丢失
         try
         {
-            Directory.Delete(sourceDir, true);
-            Log("已清理临时目录");
+            if (failed == 0) Directory.Delete(sourceDir, true);
+            Log(failed == 0 ? "已清理临时目录" : $"有文件复制失败，保留更新源: {sourceDir}");
         }
         catch { }
 

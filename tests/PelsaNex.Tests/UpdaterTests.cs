@@ -128,6 +128,22 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void KeepsTheStagedFolderWhenAFileFailsToCopy()
+    {
+        WriteSource("PelsaNex.dll", "new main");
+        WriteSource("good.dll", "good");
+        // A folder where the file should go: the copy of that one file fails, as a locked file's does.
+        Directory.CreateDirectory(Path.Combine(Target, "PelsaNex.dll", "in-use"));
+
+        var (exit, log) = RunUpdater("--target", Target, "--source", Source);
+
+        Assert.Equal(0, exit);
+        Assert.Contains("失败 1 个", log);
+        Assert.Equal("good", File.ReadAllText(Path.Combine(Target, "good.dll")));
+        Assert.Equal("new main", File.ReadAllText(Path.Combine(Source, "PelsaNex.dll")));
+    }
+
+    [Fact]
     public void EndsWithExitCode1WithoutTargetOrSource()
     {
         Assert.Equal(1, RunUpdater("--source", Source).ExitCode);
