@@ -31,6 +31,25 @@ public class AccountTests
     }
 
     [Fact]
+    public void ConfigItemsKeepToTheRegistryPathRulesAlsoInRegCommands()
+    {
+        const string items = """
+            [
+              {"id":"1","type":"reg","regPath":"HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Multimedia\\SystemProfile"},
+              {"id":"2","type":"reg","regPath":"HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run"},
+              {"id":"3","type":"cmd","cmd":"reg add HKCU\\Software\\Game /v Fps /t REG_DWORD /d 1 /f"},
+              {"id":"4","type":"cmd","cmd":"reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\X\" /v Start /t REG_DWORD /d 4 /f"},
+              {"id":"5","type":"cmd","cmd":"reg import tweaks.reg"}
+            ]
+            """;
+
+        var refused = ConfigSecurity.ValidateConfigItems(JsonDocument.Parse(items).RootElement);
+
+        // An allowed HKLM subkey passes; other HKLM software keys, system keys and imports do not.
+        Assert.Equal(new[] { "2", "4", "5" }, refused.Select(r => r.Id));
+    }
+
+    [Fact]
     public void RememberedTokenIsReadFromAPlainConfigBesideTheProgram()
     {
         // A plain (older) config beside the program is read when the class loads its file.

@@ -82,6 +82,14 @@ public class CoreSchedulingTests
     }
 
     [Fact]
+    public void ConsoleHostsAndLauncherHelpersAreLeftToThemselves()
+    {
+        // Names are compared with ProcessName, which never carries ".exe".
+        Assert.True(ProcessSchedulerService.IsCritical("conhost.exe"));
+        Assert.True(ProcessSchedulerService.IsCritical("gtalauncher"));
+    }
+
+    [Fact]
     public void SchedulerListAndModeSurviveSaveAndLoad()
     {
         var dir = Directory.CreateTempSubdirectory("pelsanex-sched-").FullName;

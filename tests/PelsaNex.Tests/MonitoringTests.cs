@@ -1,5 +1,7 @@
 using System.IO.MemoryMappedFiles;
+using System.Reflection;
 using System.Text;
+using LibreHardwareMonitor.Hardware;
 using PelsaNex.Client.Services;
 using Xunit;
 
@@ -15,6 +17,42 @@ public class MonitoringTests
 
         Assert.InRange(SystemInfoService.DiskFreeBytes, 1, new DriveInfo("/").TotalSize);
         Assert.Contains($" {(int)TimeSpan.FromMilliseconds(Environment.TickCount64).TotalDays} 天", SystemInfoService.Uptime);
+    }
+
+    private sealed class Sensor(string name, SensorType type, float? value) : ISensor
+    {
+        public string Name => name;
+        public SensorType SensorType => type;
+        public float? Value { get; set; } = value;
+    }
+
+    private sealed class Gpu(params ISensor[] sensors) : IHardware
+    {
+        public HardwareType HardwareType => HardwareType.GpuAmd;
+        public string Name => "Radeon";
+        public ISensor[] Sensors => sensors;
+        public IHardware[] SubHardware => [];
+        public void Update() { }
+    }
+
+    [Fact]
+    public void GpuLoadFollowsTheCoreLoadSensorOfAGpuWithoutATotal()
+    {
+        var monitor = LibreHardwareMonitorHelper.Instance;
+        var computer = (Computer)typeof(LibreHardwareMonitorHelper).GetField("_computer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(monitor)!;
+        var coreLoad = new Sensor("GPU Core", SensorType.Load, 35f);
+        var gpu = new Gpu(coreLoad);
+        computer.Hardware.Add(gpu);
+        try
+        {
+            monitor.Update();
+            Assert.Equal(35f, monitor.GpuLoad);
+
+            coreLoad.Value = 80f;
+            monitor.Update();
+            Assert.Equal(80f, monitor.GpuLoad);
+        }
+        finally { computer.Hardware.Remove(gpu); }
     }
 
     [Fact]

@@ -20,6 +20,21 @@ public class UpdateCheckTests(FakeServer server)
     }
 
     [Fact]
+    public async Task FullPackageIsKeptOnlyWhenItsMd5IsGivenAndMatches()
+    {
+        server.Reply("/pkg/update.bin", 200, "new build");
+        var url = server.BaseUrl + "pkg/update.bin";
+
+        var withoutMd5 = await UpdateService.DownloadAsync(url, "");
+        var matching = await UpdateService.DownloadAsync(url, "04b3afef128726744907bbc1383147f9");
+
+        Assert.False(withoutMd5.Ok);
+        Assert.Null(withoutMd5.FilePath);
+        Assert.True(matching.Ok, matching.Error);
+        Assert.Equal("new build", File.ReadAllText(matching.FilePath!));
+    }
+
+    [Fact]
     public async Task IncrementalUpdateRefusesAManifestWithoutAValidSignature()
     {
         server.Reply("/updates/latest/manifest.json", 200,

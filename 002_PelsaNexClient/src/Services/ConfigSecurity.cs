@@ -118,7 +118,9 @@ public static class ConfigSecurity
             // falls through to false.
             if (trimmed.StartsWith(ok + " ", StringComparison.OrdinalIgnoreCase)
                 || trimmed.Equals(ok, StringComparison.OrdinalIgnoreCase))
-                return true;
+                // reg add/delete 的键路径同样走注册表路径规则；reg import 的文件内容在此无法校验，不放行
+                return !ok.StartsWith("reg ", StringComparison.Ordinal)
+                    || (ok != "reg import" && IsSafeRegPath(trimmed[ok.Length..].TrimStart(' ', '"')));
         }
 
         // Anything not matched by the whitelist is rejected, so an unknown command is refused by
@@ -296,14 +298,6 @@ public static class ConfigSecurity
             "HKLM\\HARDWARE", "HKLM\\DEFAULT", "HKCR\\", "HKEY_CLASSES_ROOT",
         };
 
-        // The ban list is checked first and anywhere in the string, so a banned fragment rejects
-        // the path even if it also starts with an allowed prefix.
-        foreach (var ban in alwaysBanned)
-        {
-            if (normalized.Contains(ban, StringComparison.OrdinalIgnoreCase))
-                return false;
-        }
-
         // 允许的安全前缀
         string[] allowed = {
             "HKEY_CURRENT_USER", "HKCU", "HKEY_USERS\\",
@@ -320,6 +314,16 @@ public static class ConfigSecurity
             "HKLM\\CLSID", "HKLM\\TYPELIB", "HKLM\\Software\\Microsoft\\Windows\\CurrentVersion\\App Paths",
             "HKLM\\SOFTWARE\\WOW6432Node\\Microsoft\\Windows NT",
         };
+
+        // The ban list is checked anywhere in the string, so a banned fragment rejects the path
+        // even if it starts with an allowed prefix; only the allowed HKLM subkeys are exceptions
+        // to the HKLM bans.
+        foreach (var ban in alwaysBanned)
+        {
+            if (normalized.Contains(ban, StringComparison.OrdinalIgnoreCase)
+                && !allowed.Any(a => a.StartsWith("HKLM\\", StringComparison.Ordinal) && normalized.StartsWith(a, StringComparison.OrdinalIgnoreCase)))
+                return false;
+        }
 
         // For example, "HKCU\Software\X" contains no banned fragment and starts with "HKCU", so it
         // is accepted.

@@ -381,8 +381,8 @@ namespace PelsaNex.Client.Services
 
         public void SavePresetsToFile()
         {
-            // Any IO or serialization failure is swallowed, so the caller gets no sign that a save
-            // failed.
+            // Any IO or serialization failure is reported through the auto log, so a failed save
+            // is not taken for a saved one.
             try
             {
                 // Creates the folder on the first save.
@@ -396,9 +396,9 @@ namespace PelsaNex.Client.Services
                 var json = System.Text.Json.JsonSerializer.Serialize(list);
                 File.WriteAllText(PresetsFilePath, json, Encoding.UTF8);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // 静默忽略
+                AddAutoLog("[预设] 保存预设失败: " + ex.Message);
             }
         }
 

@@ -29,17 +29,17 @@ namespace PelsaNex.Client.Services
         public const uint THREAD_QUERY_INFORMATION = 0x0040;
         public const int THREAD_PRIORITY_HIGHEST = 2;
         public const int THREAD_PRIORITY_ABOVE_NORMAL = 1;
-        // 注意：NT memory priority 使用 0-based 索引（0=VERY_LOW...4=NORMAL）
+        // 注意：NT memory priority 从 1 开始（1=VERY_LOW...5=NORMAL），0 不是有效值
         public const int ProcessMemoryPriorityClass = 39;
         /// <summary>
         /// Values written into MEMORY_PRIORITY_INFORMATION; ProcessMemoryPriorityClass is the
         /// information class passed with them to both Nt calls.
         /// </summary>
-        public const int MemPriorityVeryLow = 0;
-        public const int MemPriorityLow = 1;
-        public const int MemPriorityMedium = 2;
-        public const int MemPriorityBelowNormal = 3;
-        public const int MemPriorityNormal = 4;
+        public const int MemPriorityVeryLow = 1;
+        public const int MemPriorityLow = 2;
+        public const int MemPriorityMedium = 3;
+        public const int MemPriorityBelowNormal = 4;
+        public const int MemPriorityNormal = 5;
 
         /// <summary>
         /// Characters that could change the meaning of the PowerShell command a process name is
@@ -228,14 +228,15 @@ namespace PelsaNex.Client.Services
                     RedirectStandardOutput = true, RedirectStandardError = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                var proc = Process.Start(psi)!;
+                using var proc = Process.Start(psi)!;
                 // Both streams are drained asynchronously before waiting, because a child that
                 // fills an unread pipe buffer would block and never exit.
                 var stdoutTask = proc.StandardOutput.ReadToEndAsync();
                 var stderrTask = proc.StandardError.ReadToEndAsync();
-                // Waits at most 15 seconds; a stream still unfinished by then contributes the
-                // fallback string instead of blocking on Result.
-                proc.WaitForExit(15000);
+                // Waits at most 15 seconds; a child still running then is killed, and a stream
+                // still unfinished contributes the fallback string instead of blocking on Result.
+                if (!proc.WaitForExit(15000))
+                    try { proc.Kill(true); } catch { }
                 var stdout = stdoutTask.IsCompleted ? stdoutTask.Result : Helper.stru(1165341001);
                 var stderr = stderrTask.IsCompleted ? stderrTask.Result : Helper.stru(1165341001);
                 return stdout + stderr;
@@ -279,7 +280,8 @@ namespace PelsaNex.Client.Services
                 // outer catch.
                 foreach (ProcessThread t in proc.Threads)
                 {
-                    var hThread = OpenThread(THREAD_SET_INFORMATION, false, (uint)t.Id);
+                    // SetThreadAffinityMask needs both the set and the query right on the handle.
+                    var hThread = OpenThread(THREAD_SET_INFORMATION | THREAD_QUERY_INFORMATION, false, (uint)t.Id);
                     if (hThread != IntPtr.Zero)
                     {
                         try { SetThreadAffinityMask(hThread, new UIntPtr(FullCoreMask)); }
@@ -301,7 +303,9 @@ namespace PelsaNex.Client.Services
             {
                 // Does nothing unless a process named gameProcName, passed as given to
                 // GetProcessesByName, is running.
-                if (Process.GetProcessesByName(gameProcName).Length == 0) return;
+                var games = Process.GetProcessesByName(gameProcName);
+                foreach (var g in games) g.Dispose();
+                if (games.Length == 0) return;
                 foreach (var ln in _launcherNames)
                     foreach (var lp in Process.GetProcessesByName(ln))
                     {
@@ -316,6 +320,7 @@ namespace PelsaNex.Client.Services
                             SetProcessMemoryPriority(lp, memPriorityIndex);
                         }
                         catch { }
+                        finally { lp.Dispose(); }
                     }
             }
             catch { /* 静默：启动器可能无权限等 */ }

@@ -87,15 +87,15 @@ public static class IrqMaskEngine
             // ===== 策略2：AMD 多 CCD ⇒ NIC+GPU+KeyMouse 集中到 CCD1 的前 2 个物理核，游戏放 CCD0 =====
             ulong ccd0 = (ulong)(topo.CcdMasks.Count > 0 ? topo.CcdMasks[0] : 0) & topo.AllCoreMask;
             ulong ccd1 = (ulong)(topo.CcdMasks.Count > 1 ? topo.CcdMasks[1] : 0) & topo.AllCoreMask;
-            // When ccd1 has usable cores, IRQ cores come from ccd1 and GameMask from the rest of
-            // ccd0; when ccd1 is empty both fall to ccd0 and irqCcd becomes 0.
+            // When ccd1 has usable cores, IRQ cores come from ccd1; when ccd1 is empty they fall
+            // to ccd0. GameMask is ccd0 minus the IRQ cores in both cases.
             ulong gameCcd  = ccd1 != 0 ? ccd1 : ccd0;
-            ulong irqCcd   = ccd1 != 0 ? ccd0 : (ccd0 & ~gameCcd);
+            ulong irqCcd   = ccd0;
             // Example: if logical 16/17 share one physical id and 18/19 the next, ccd1 0xFFFF0000
             // gives irqPhys 0xF0000: NIC bit 16, KeyMouse bit 17, GPU bits 18–19.
             ulong irqPhys  = FirstPhysicalCores(gameCcd, topo, 2);
             (plan.NicMask, plan.KeyMouseMask, plan.GpuMask) = SplitIrqGroup(irqPhys);
-            // With ccd1 empty, irqCcd is 0, so GameMask is 0 and the plan fails validation.
+            // With ccd1 empty, the game keeps ccd0's cores after the IRQ cores.
             plan.GameMask       = irqCcd & ~irqPhys;
             plan.BackgroundMask = 0;
             var ccdName = topo.IsAmdX3D

@@ -152,12 +152,11 @@ public class LibreHardwareMonitorHelper : IDisposable
             {
                 if (hwType == "GpuNvidia" || hwType == "GpuAmd")
                 {
-                    // GPU Total always wins. GPU Core is used only while GpuLoad is 0, and GpuLoad
-                    // is not reset between passes, so after a nonzero reading only GPU Total
-                    // changes it.
+                    // GPU Total always wins. GPU Core is used only on a GPU that has no GPU Total
+                    // load sensor, so every pass reports that GPU's current core load.
                     if (sName == "GPU Total")
                         GpuLoad = sVal;
-                    else if (sName == "GPU Core" && GpuLoad == 0)
+                    else if (sName == "GPU Core" && !hw.Sensors.Any(s => s.SensorType.ToString() == "Load" && s.Name == "GPU Total"))
                         GpuLoad = sVal;
                 }
                 else if (hwType == "Storage")

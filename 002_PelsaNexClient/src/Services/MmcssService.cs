@@ -1,7 +1,7 @@
 /*
- * Reads, overrides and restores two DWORD values under the HKLM SystemProfile key. Apply stores
- * the current values in a static snapshot before writing its own. Restore writes that snapshot
- * back, or fixed defaults when there is none, and then clears it.
+ * Reads, overrides and restores two DWORD values under the HKLM SystemProfile key. The first Apply
+ * stores the current values in a static snapshot before writing its own. Restore writes that
+ * snapshot back, or fixed defaults when there is none, and then clears it.
  */
 using System.Collections.Generic;
 using Microsoft.Win32;
@@ -42,13 +42,13 @@ public static class MmcssService
         try
         {
             // The snapshot is taken before writing, so IsApplied is true even if the write then
-            // fails; a second Apply snapshots the values the first one wrote.
-            _snapshot = ReadSnapshot();
+            // fails; a second Apply keeps the first snapshot, so Restore still gets the originals.
+            _snapshot ??= ReadSnapshot();
             using var key = Registry.LocalMachine.CreateSubKey(KeyPath, true);
-            key!.SetValue("NetworkThrottlingIndex", 0, RegistryValueKind.DWord);
             // The unchecked cast turns the uint literal into the int with the same 32 bits so it
-            // can be written as a DWORD.
-            key.SetValue("SystemResponsiveness", unchecked((int)0xFFFFFFFFu), RegistryValueKind.DWord);
+            // can be written as a DWORD: 0xFFFFFFFF turns network throttling off.
+            key!.SetValue("NetworkThrottlingIndex", unchecked((int)0xFFFFFFFFu), RegistryValueKind.DWord);
+            key.SetValue("SystemResponsiveness", 0, RegistryValueKind.DWord);
             return true;
         }
         catch { return false; }

@@ -25,7 +25,7 @@ public static class MonitorService
     private static extern bool GetSystemTimes(out long lpIdleTime, out long lpKernelTime, out long lpUserTime);
 
     [DllImport("ntdll.dll")]
-    private static extern int NtQueryTimerResolution(out int CurrentResolution, out int MinimumResolution, out int MaximumResolution);
+    private static extern int NtQueryTimerResolution(out int MinimumResolution, out int MaximumResolution, out int CurrentResolution);
 
     private static void EnsureCpuCounter()
     {
@@ -170,18 +170,18 @@ public static class MonitorService
         {
             // 1. GPU 使用率（WMI）
             var usage = 0f;
-            // Any WMI failure leaves usage at 0, so 0 can mean idle or unknown.
+            // Any WMI failure leaves usage at 0, so 0 can mean idle or unknown. The GPU engine
+            // counters give the 3D engine's load per process; their sum is the GPU's 3D load.
             try
             {
-                using var searcher = new ManagementObjectSearcher("SELECT UtilizationGPU FROM Win32_VideoController");
+                using var searcher = new ManagementObjectSearcher("SELECT Name, UtilizationPercentage FROM Win32_PerfFormattedData_GPUPerformanceCounters_GPUEngine");
                 foreach (ManagementObject obj in searcher.Get())
                 {
-                    if (obj["UtilizationGPU"] != null)
+                    if (obj["Name"]?.ToString()?.EndsWith("engtype_3D") == true)
                     {
-                        if (float.TryParse(obj["UtilizationGPU"]?.ToString(), out float val))
+                        if (float.TryParse(obj["UtilizationPercentage"]?.ToString(), out float val))
                         {
-                            usage = Math.Clamp(val, 0f, 100f);
-                            break;
+                            usage = Math.Clamp(usage + val, 0f, 100f);
                         }
                     }
                 }
@@ -302,7 +302,7 @@ public static class MonitorService
         {
             // A return of 0 means success; current is in 100 ns units, so 156250 becomes 15.625 ms
             // and 5000 becomes 0.5 ms.
-            if (NtQueryTimerResolution(out int current, out int min, out int max) == 0)
+            if (NtQueryTimerResolution(out int min, out int max, out int current) == 0)
             {
                 // 单位是 100ns，转换为 ms
                 resolution = current / 10000.0;

@@ -101,6 +101,10 @@ public sealed class ProcessBindingService : IDisposable
 
         int pid = proc.Id;
         string name = proc.ProcessName;
+        // The session open at the start is linked in, so a BeginSession during the lock wait
+        // cancels this call even when the caller passed another token.
+        using var sessionLink = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _globalCts?.Token ?? CancellationToken.None);
+        cancellationToken = sessionLink.Token;
 
         // Checked before claiming the pid, so a call that is already cancelled leaves nothing in
         // _activeOperations.
@@ -192,6 +196,9 @@ public sealed class ProcessBindingService : IDisposable
 
         int pid = proc.Id;
         string name = proc.ProcessName;
+        // Linked to the session open at the start, as in BindProcessAsync.
+        using var sessionLink = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _globalCts?.Token ?? CancellationToken.None);
+        cancellationToken = sessionLink.Token;
 
         if (IsCancelled || cancellationToken.IsCancellationRequested)
             return new ProcessBindingResult(ProcessBindingResultKind.Cancelled, pid, name);

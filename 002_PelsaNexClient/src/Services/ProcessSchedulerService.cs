@@ -104,8 +104,8 @@ public static class ProcessSchedulerService
                 // Restore still goes back to the values from before the first one.
                 if (!_originalStates.ContainsKey(pid))
                 {
-                    // This fallback mask is kept if GetProcessAffinityMask fails.
-                    ulong orig = (ulong)(Environment.ProcessorCount >= 64 ? -1L : 0L);
+                    // This fallback mask, all processors, is kept if GetProcessAffinityMask fails.
+                    ulong orig = CoreSchedulingUtils.FullCoreMask;
                     int origPrio = PRIORITY_NORMAL;
                     try
                     {
@@ -258,7 +258,7 @@ public static class ProcessSchedulerService
         "winlogon", "wininit", "services", "fontdrvhost", "spoolsv", "sihost",
         "taskhostw", "dwm", "explorer", "SearchIndexer", "WmiPrvSE",
         "ApplicationFrameHost", "SystemSettings", "RuntimeBroker", "StartMenuExperienceHost",
-        "playerspawn.exe", "gtalauncher.exe", "voiceintegration.exe", "conhost.exe",
+        "playerspawn", "gtalauncher", "voiceintegration", "conhost",
     };
 
     public static void StartWatchdog(string gameExeName, ulong gameMask, ulong backgroundMask,

@@ -712,14 +712,11 @@ public static class UpdateService
             // 手动读取以支持进度
             var responseStream = await ReadContentWithProgressAsync(response.Content, totalBytes, progressCallback);
 
-            // MD5 校验（readContentWithProgress 已返回完整 byte[]）
-            if (!string.IsNullOrWhiteSpace(expectedMd5))
+            // MD5 校验（readContentWithProgress 已返回完整 byte[]）；没有校验值的包不安装
+            var localMd5 = Convert.ToHexString(MD5.HashData(responseStream)).ToLowerInvariant();
+            if (string.IsNullOrWhiteSpace(expectedMd5) || !string.Equals(localMd5, expectedMd5.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                var localMd5 = Convert.ToHexString(MD5.HashData(responseStream)).ToLowerInvariant();
-                if (!string.Equals(localMd5, expectedMd5.Trim(), StringComparison.OrdinalIgnoreCase))
-                {
-                    return (false, null, false, false, "文件校验失败（文件可能已损坏）");
-                }
+                return (false, null, false, false, "文件校验失败（文件可能已损坏）");
             }
 
             // responseStream 已读取完全部内容，直接写入文件

@@ -61,7 +61,8 @@ namespace PelsaNex.Client.Views
                     bool wasRunning = game.IsRunning;
                     // Returns every live instance, so a game with several processes has each one
                     // bound. Every Process object returned here is disposed in the loop below.
-                    var procs = Process.GetProcessesByName(game.ExeName);
+                    // ProcessName has no extension, so ".exe" is stripped from the stored name.
+                    var procs = Process.GetProcessesByName(game.ExeName.Replace(".exe", "", StringComparison.OrdinalIgnoreCase));
 
                     // No instance means the game is not running: its state is reset and the bind,
                     // watchdog and auto-bound steps are skipped for it.
@@ -87,6 +88,8 @@ namespace PelsaNex.Client.Views
                     // longer cause a live instance to be skipped.
                     CoreSchedulingService.Instance.CleanupDeadPids();
 
+                    // Read before the loop below disposes each Process, after which Id throws.
+                    var pids = procs.Select(p => p.Id).ToList();
                     foreach (var proc in procs)
                     {
                             try
@@ -117,14 +120,14 @@ namespace PelsaNex.Client.Views
                             }
                             else if (bindResult.Kind == ProcessBindingResultKind.Failed)
                             {
-                                AddAutoLog($"检测到 {game.GameName} 开始运行, 已进行全线程绑定");
+                                AddAutoLog($"检测到 {game.GameName} 开始运行, 绑定失败: {bindResult.Message}");
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
                             // A failure on one instance is caught here, so the remaining instances
                             // of the same game are still attempted.
-                            AddAutoLog($"检测到 {game.GameName} 开始运行, 已进行全线程绑定");
+                            AddAutoLog($"检测到 {game.GameName} 开始运行, 绑定失败: {ex.Message}");
                         }
                         finally
                         {
@@ -135,7 +138,7 @@ namespace PelsaNex.Client.Views
                     // Set after the loop whatever the bind results were; Pids keeps the IDs of
                     // every instance found on this tick.
                     game.IsRunning = true;
-                    game.Pids = procs.Select(p => p.Id).ToList();
+                    game.Pids = pids;
                     
                     // Start Watchdog
                     if (!CoreSchedulingService.Instance.IsWatchdogRunning)
@@ -145,8 +148,14 @@ namespace PelsaNex.Client.Views
                 }
 
                 // Prunes names that no longer have a live process. ToList materialises the result
-                // first, so the removals below do not modify a collection being enumerated.
-                var stopped = _autoBoundProcs.Where(name => Process.GetProcessesByName(name).Length == 0).ToList();
+                // first, so the removals below do not modify a collection being enumerated. Each
+                // Process returned by the lookup is disposed at once.
+                var stopped = _autoBoundProcs.Where(name =>
+                {
+                    var running = Process.GetProcessesByName(name.Replace(".exe", "", StringComparison.OrdinalIgnoreCase));
+                    foreach (var p in running) p.Dispose();
+                    return running.Length == 0;
+                }).ToList();
                 foreach (var name in stopped)
                     _autoBoundProcs.Remove(name);
 
@@ -155,7 +164,10 @@ namespace PelsaNex.Client.Views
                 UpdateSchedProcessList();
                 UpdateSchedGameList();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                AddAutoLog($"自动检测出错: {ex.Message}");
+            }
             finally
             {
                 // Reset in finally so an exception cannot leave auto-detection permanently
@@ -540,7 +552,10 @@ namespace PelsaNex.Client.Views
             {
                 if (System.Windows.MessageBox.Show($"{procName} 尚未启动。\n是否添加到监控名单，待其启动时自动锁定？", "添加到动态监控", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    ulong autoMask = _currentMode == SchedulerMode.Ccd ? _topo.AllCoreMask : _topo.AllCoreMask;
+                    // CCD mode watches the name on the selected CCD's cores, as the bind below does.
+                    ulong autoMask = _currentMode == SchedulerMode.Ccd && _selectedCcd >= 0 && _topo.CcdMasks.Count > _selectedCcd
+                        ? _topo.CcdMasks[_selectedCcd]
+                        : _topo.AllCoreMask;
                     SchedulerService.AddProcess(procName, autoMask);
                     StartWatchdog(procName, autoMask);
                     AddAutoLog($"🎯 {procName} 已添加监控名单, 等待启动");

@@ -173,7 +173,8 @@ namespace PelsaNex.Client.Views
             {
                 try
                 {
-                    var proc = Process.GetProcessById(pid);
+                    // Disposed when the try block ends, also when the unbind below throws.
+                    using var proc = Process.GetProcessById(pid);
                     if (proc.ProcessName.Replace(".exe", "", StringComparison.OrdinalIgnoreCase)
                         .Equals(targetName, StringComparison.OrdinalIgnoreCase))
                     {
@@ -181,7 +182,6 @@ namespace PelsaNex.Client.Views
                         await CoreSchedulingService.Instance.BindingService.UnbindProcessAsync(proc, CancellationToken.None);
                         pidsToRemove.Add(pid);
                     }
-                    proc.Dispose();
                 }
                 catch { }
             }
@@ -221,8 +221,9 @@ namespace PelsaNex.Client.Views
             if (!(sender is FrameworkElement btn)) return;
             if (!(btn.Tag is SchedGameItem item)) return;
             // Every process returned for the name gets the game's mask and High priority. A
-            // process that refuses the change is skipped without notice.
-            var procs = Process.GetProcessesByName(item.ExeName);
+            // process that refuses the change is skipped without notice. ProcessName has no
+            // extension, so ".exe" is stripped from the stored name, as the remove handler does.
+            var procs = Process.GetProcessesByName(item.ExeName.Replace(".exe", "", StringComparison.OrdinalIgnoreCase));
             foreach (var proc in procs)
             {
                 try
@@ -238,6 +239,7 @@ namespace PelsaNex.Client.Views
                     CoreSchedulingService.Instance.AddWatchdogMask(item.ExeName, item.Mask);
                 }
                 catch { }
+                finally { proc.Dispose(); }
             }
             UpdateSchedGameList();
         }
@@ -397,6 +399,8 @@ namespace PelsaNex.Client.Views
                 }
                 catch { }
             }
+
+            foreach (var p in procs) p.Dispose();
 
             // Replacing the whole dictionary drops samples for processes that have exited.
             _lastProcCpuSample = newSample;
@@ -620,7 +624,7 @@ namespace PelsaNex.Client.Views
             {
                 try
                 {
-                    var proc = Process.GetProcessById(pid);
+                    using var proc = Process.GetProcessById(pid);
                     CoreSchedulingUtils.ClearThreadAffinity(proc);
                     await CoreSchedulingService.Instance.BindingService.UnbindProcessAsync(proc, CancellationToken.None);
                 }

@@ -195,7 +195,7 @@ namespace PelsaNex.Client.Views
                     {
                         // PIDs that have exited or cannot be read are skipped, so they add no bits
                         // to the count.
-                        try { orMask |= (ulong)Process.GetProcessById(pid).ProcessorAffinity.ToInt64(); } catch { }
+                        try { using var bp = Process.GetProcessById(pid); orMask |= (ulong)bp.ProcessorAffinity.ToInt64(); } catch { }
                     }
                     int activeCores = BitOperations.PopCount(orMask);
                     CoreStatText.Text = activeCores > 0 ? $"{activeCores}{b.hu.bde()}" : b.hu.bbc();
@@ -510,11 +510,12 @@ namespace PelsaNex.Client.Views
                 if (pidProp != null)
                 {
                     var pidValue = pidProp.GetValue(item);
-                    // Only an int Pid leads to a live affinity read. Any other Pid value falls
-                    // through to the name lookup below.
-                    if (pidValue is int pid)
+                    // A pinned row's Pid lists its PIDs as text; the first one leads to a live
+                    // affinity read. A Pid that does not start with a number falls through to the
+                    // name lookup below.
+                    if (int.TryParse(pidValue?.ToString()?.Split(b.hu.bdm())[0], out int pid))
                     {
-                        Process p = Process.GetProcessById(pid);
+                        using Process p = Process.GetProcessById(pid);
                         ulong mask = (ulong)p.ProcessorAffinity.ToInt64();
                         _highlightMask = mask;
                         UpdateCoreCheckBoxesFromMask(mask);
@@ -585,6 +586,7 @@ namespace PelsaNex.Client.Views
                 }
                 catch { }
             }
+            foreach (var proc in procs) proc.Dispose();
         }
         #endregion
 

@@ -206,8 +206,9 @@ namespace PelsaNex.Client.Views
                 UpdateSchedProcessList();
                 UpdateSchedGameList();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                AddAutoLog($"✏️ 更新 {procName} 失败: {ex.Message}");
             }
         }
 
@@ -489,15 +490,20 @@ namespace PelsaNex.Client.Views
                             if (CoreSchedulingService.Instance.ContainsBoundPid(proc.Id))
                                 continue;
 
-                            CoreSchedulingService.Instance.AddBoundPid(proc.Id);
                             // Falls back to all cores when the name has no saved mask, then forces
                             // High priority and stores the default indexes 1, 2 and 0 only when
-                            // none exist yet.
-                            ulong mask = SchedulerService.ProcessMasks.TryGetValue(name, out var saved) ? saved : _topo.AllCoreMask;
-                            proc.ProcessorAffinity = new IntPtr((long)mask);
-                            proc.PriorityClass = ProcessPriorityClass.High;
-                            if (!CoreSchedulingService.Instance.ContainsPriorityIndexes(name))
-                                CoreSchedulingService.Instance.SetPriorityIndexes(name, 1, 2, 0);
+                            // none exist yet. The PID counts as bound only once both are applied;
+                            // an instance that refuses them leaves the others of the name to try.
+                            try
+                            {
+                                ulong mask = SchedulerService.ProcessMasks.TryGetValue(name, out var saved) ? saved : _topo.AllCoreMask;
+                                proc.ProcessorAffinity = new IntPtr((long)mask);
+                                proc.PriorityClass = ProcessPriorityClass.High;
+                                CoreSchedulingService.Instance.AddBoundPid(proc.Id);
+                                if (!CoreSchedulingService.Instance.ContainsPriorityIndexes(name))
+                                    CoreSchedulingService.Instance.SetPriorityIndexes(name, 1, 2, 0);
+                            }
+                            catch { }
                         }
                     }
                     catch { }

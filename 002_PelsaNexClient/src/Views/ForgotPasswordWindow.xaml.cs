@@ -47,9 +47,8 @@ namespace PelsaNex.Client.Views
             {
                 if (!string.IsNullOrEmpty(code))
                 {
-                    // 邮件发送失败，服务器返回验证码直接显示（降级方案）
-                    CodeBox.Text = code;
-                    HandyControl.Controls.Growl.Info("邮件发送可能存在问题，验证码已自动填入");
+                    // 邮件发送可能失败：验证码只能从邮箱取得，不在此显示或填入
+                    HandyControl.Controls.Growl.Warning("邮件发送可能存在问题，请稍后重新获取验证码");
                 }
                 else
                 {

@@ -106,9 +106,10 @@ public partial class HomePage : UserControl
             if (BtnCopyQQ.Child is TextBlock tb)
             { tb.Text = "已复制"; tb.Foreground = new SolidColorBrush(Color.FromRgb(16, 185, 129)); }
             // The delayed continuation may run off the UI thread, so the reset goes through the
-            // dispatcher. It restores the text and its colour after two seconds.
+            // dispatcher. It restores the background, the text and its colour after two seconds.
             _ = System.Threading.Tasks.Task.Delay(2000).ContinueWith(_ => Dispatcher.Invoke(() =>
             {
+                BtnCopyQQ.Background = new SolidColorBrush(Color.FromArgb(26, 148, 163, 184));
                 if (BtnCopyQQ.Child is TextBlock t) { t.Text = "复制群号"; t.Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184)); }
             }));
         }

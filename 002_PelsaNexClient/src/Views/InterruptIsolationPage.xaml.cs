@@ -416,12 +416,12 @@ public partial class InterruptIsolationPage : System.Windows.Controls.UserContro
 
         var allPhysIds = CoreMaskMapper.AllPhysIds(topo);
         int logicalCount = topo.LogicalCores;
-        int pCount = 0, eCount = 0;
+        int pCount = 0, eCount = 0, pThreads = 0;
         // Each physical core is counted once as P or E, so pCount and eCount are physical core
-        // totals, not thread totals.
+        // totals, not thread totals; pThreads counts the P-cores' threads.
         foreach (var id in allPhysIds)
         {
-            if (CoreMaskMapper.IsPCore(topo, id)) pCount++; else eCount++;
+            if (CoreMaskMapper.IsPCore(topo, id)) { pCount++; pThreads += CoreMaskMapper.BitsOfPhysId(topo, id).Count; } else eCount++;
         }
 
         CpuNameText.Text = topo.CpuName ?? Strings.UnknownCpu();
@@ -429,10 +429,9 @@ public partial class InterruptIsolationPage : System.Windows.Controls.UserContro
         if (hasECore) EBadgeText.Text = Strings.ECoreBadgePrefix() + eCount + Strings.CoreCountSuffix();
         ThreadCountText.Text = $"{logicalCount}{Strings.ThreadSuffix()}";
 
-        // The P summary is computed from the counts as two threads per P-core, and the E summary
-        // as one per E-core, instead of from each core's bits. For 8 P-cores it reads 8 and 16
-        // around the separators.
-        PCountText.Text = $"{pCount}{Strings.CoreThreadSeparator()}{pCount * 2}{Strings.ThreadSuffix()}";
+        // The P summary gives the P-cores and their threads, and the E summary one thread per
+        // E-core. For 8 P-cores with two threads each it reads 8 and 16 around the separators.
+        PCountText.Text = $"{pCount}{Strings.CoreThreadSeparator()}{pThreads}{Strings.ThreadSuffix()}";
         if (hasECore) ECountText.Text = $"{eCount}{Strings.CoreThreadSeparator()}{eCount}{Strings.ThreadSuffix()}";
 
         // P/E core groups
@@ -740,7 +739,10 @@ public partial class InterruptIsolationPage : System.Windows.Controls.UserContro
             card.Background = new LinearGradientBrush(
                 Color.FromArgb(0x21, accentColor.R, accentColor.G, accentColor.B),
                 Color.FromArgb(0x0a, accentColor.R, accentColor.G, accentColor.B), 90);
-            // A new effect is created on each selection and replaces any earlier one on the card.
+            // A new effect is created on each selection and replaces any earlier one on the card,
+            // whose endless pulse is stopped first, as the deselect branch does.
+            if (card.Effect is DropShadowEffect oldDse)
+                oldDse.BeginAnimation(DropShadowEffect.OpacityProperty, null);
             card.Effect = new DropShadowEffect
             {
                 Color = accentColor,

@@ -205,8 +205,8 @@ namespace PelsaNex.Client.Views
                         };
                         var payRes = payWin.ShowDialog();
                         _pendingAction = Sk.azv;
-                        _pendingActionBtn = null;
-                        if (payRes != true || !payWin.PaymentSuccess) return;
+                        // 支付成功时保留按钮引用：ExecuteOptimizeAsync 要禁用它并显示进度
+                        if (payRes != true || !payWin.PaymentSuccess) { _pendingActionBtn = null; return; }
                     }
 
                     ExecuteOptimizeAsync();
@@ -510,6 +510,8 @@ namespace PelsaNex.Client.Views
         private async void ExecuteOptimizeAsync()
         {
             var btn = _pendingActionBtn;
+            // 声明在 try 之外，异常时 catch 仍能解除锁屏
+            LockScreenWindow? lockScreen = null;
             WriteFileLog($"{Sk.def}{btn?.Name ?? Sk.bxz}{Sk.deg}{_selectedTier}{Sk.deh}{(_api.Token == null ? Sk.bxz : _api.Token.Length > 0 ? Sk.dej : Sk.dei)}");
             try
             {
@@ -552,7 +554,7 @@ namespace PelsaNex.Client.Views
                 }
 
                 // 显示锁屏遮罩覆盖全屏（前置：授权成功，进入优化流程）
-                var lockScreen = new LockScreenWindow();
+                lockScreen = new LockScreenWindow();
                 lockScreen.Show();
 
                 // 修改按钮文字后延迟 5 秒
@@ -612,7 +614,7 @@ namespace PelsaNex.Client.Views
                     var procList = string.Join(Sk.bdm, detectedCompetitors);
                     WriteLine(Sk.dfl + procList);
                     WriteFileLog(Sk.dfm + procList);
-                    MessageBox.Show(
+                    var competitorRes = MessageBox.Show(
                         Sk.dfn + procList + Sk.dfo,
                         Sk.dfp,
                         MessageBoxButton.OKCancel, MessageBoxImage.Warning);
@@ -624,6 +626,14 @@ namespace PelsaNex.Client.Views
                         _ = ApiService.Instance.ReportStatsAsync(Sk.dfq, compStatsJson);
                     }
                     catch { }
+
+                    // 用户选择取消：不继续优化
+                    if (competitorRes == MessageBoxResult.Cancel)
+                    {
+                        WriteFileLog(Sk.deo);
+                        await AbortOnLockScreenAsync(lockScreen, btn, Sk.deo);
+                        return;
+                    }
                 }
 
                 // --- 获取硬件指纹（在 EnsureBackupAsync 之前检查） ---
@@ -1037,6 +1047,9 @@ namespace PelsaNex.Client.Views
                                 var p = Process.Start(pInfo);
                                 if (p != null)
                                 {
+                                    // 先开始读取输出再等待，输出多时管道写满也不会让进程卡住
+                                    var stdOutTask = p.StandardOutput.ReadToEndAsync();
+                                    var errOutTask = p.StandardError.ReadToEndAsync();
                                     p.WaitForExit(30000);
 
                                     if (!p.HasExited)
@@ -1055,8 +1068,8 @@ namespace PelsaNex.Client.Views
                                     {
                                         string errOut = Sk.azv;
                                         string stdOut = Sk.azv;
-                                        try { errOut = p.StandardError.ReadToEnd(); } catch { }
-                                        try { stdOut = p.StandardOutput.ReadToEnd(); } catch { }
+                                        try { errOut = errOutTask.Result; } catch { }
+                                        try { stdOut = stdOutTask.Result; } catch { }
 
                                         string combinedOut = (stdOut + Sk.bdf + errOut).ToLower();
 
@@ -1276,6 +1289,7 @@ namespace PelsaNex.Client.Views
             }
             catch (Exception ex)
             {
+                lockScreen?.ForceClose();
                 MessageBox.Show(Sk.dgj + ex.Message, Sk.dgk, MessageBoxButton.OK, MessageBoxImage.Error);
                 WriteLine($"{Sk.dgl}{ex}");
                 if (btn != null) { SetOptBtnText(btn, Sk.dbt); btn.IsEnabled = true; }

@@ -148,7 +148,8 @@ public partial class PayWindow : Window
             PaidBtn.Visibility = Visibility.Collapsed;
             OrderNoText.Visibility = Visibility.Collapsed;
             CountdownText.Visibility = Visibility.Collapsed;
-            StatusText.Text = "✅ 支付成功！您的账号已升级";
+            // 没有二维码就无法支付：按下单失败处理，账号不升级
+            StatusText.Text = "❌ 创建订单失败：未获取到支付二维码";
             CancelBtn.Content = "关闭";
             return;
         }
@@ -177,8 +178,9 @@ public partial class PayWindow : Window
             _countdownTimer.Stop();
             StatusText.Text = "✅ 支付成功！正在升级您的账号...";
 
-            // 延迟关闭，让用户看到成功提示
+            // 延迟关闭，让用户看到成功提示；期间窗口可能已被关闭（用户关闭或另一次查询已关闭）
             await Task.Delay(1000);
+            if (!IsVisible) return;
             DialogResult = true;
             Close();
         }
@@ -254,6 +256,7 @@ public partial class PayWindow : Window
             StatusText.Text = "✅ 支付成功！正在升级您的账号...";
 
             await Task.Delay(1000);
+            if (!IsVisible) return;
             DialogResult = true;
             Close();
         }

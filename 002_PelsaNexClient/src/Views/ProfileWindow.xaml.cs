@@ -270,6 +270,8 @@ public partial class ProfileWindow : Window
         else
         {
             StatusText.Text = error ?? "上传失败";
+            StatusText.Foreground = new System.Windows.Media.SolidColorBrush(
+                System.Windows.Media.Color.FromRgb(255, 107, 107));
         }
     }
 
@@ -300,6 +302,8 @@ public partial class ProfileWindow : Window
         else
         {
             StatusText.Text = error ?? "保存失败";
+            StatusText.Foreground = new System.Windows.Media.SolidColorBrush(
+                System.Windows.Media.Color.FromRgb(255, 107, 107));
         }
     }
 
@@ -350,6 +354,8 @@ public partial class ProfileWindow : Window
         else
         {
             StatusText.Text = error ?? "密码修改失败";
+            StatusText.Foreground = new System.Windows.Media.SolidColorBrush(
+                System.Windows.Media.Color.FromRgb(255, 107, 107));
         }
 
         ChangePasswordBtn.IsEnabled = true;

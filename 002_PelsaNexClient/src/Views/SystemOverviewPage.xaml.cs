@@ -225,7 +225,8 @@ public partial class SystemOverviewPage : UserControl
                 var totalGb = SystemInfoService.TotalMemoryMB / 1024.0;
                 var usedGb = totalGb * mem / 100.0;
                 MemoryPercentText.Text = mem >= 0 ? $"{mem:0.#}%" : "--";
-                var memText = totalGb > 0 ? $"{usedGb:0.#} / {totalGb:0.#} GB" : "-- / -- GB";
+                // An unavailable (negative) usage shows a dash for the used part.
+                var memText = totalGb > 0 ? $"{(mem >= 0 ? usedGb.ToString("0.#") : "--")} / {totalGb:0.#} GB" : "-- / -- GB";
                 if (!string.IsNullOrEmpty(SystemInfoService.MemorySpeed))
                     memText += $" · {SystemInfoService.MemorySpeed}";
                 MemoryValueText.Text = memText;
