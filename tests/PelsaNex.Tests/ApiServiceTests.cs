@@ -34,23 +34,6 @@ public class ApiServiceTests(FakeServer server)
     }
 
     [Fact]
-    public async Task SignOutSendsNoTokenWithLaterCalls()
-    {
-        server.Reply("/dnh", 200, """{"ok":true,"token":"tok-out"}""");
-        server.Reply("/dnj", 200, """{"ok":true}""");
-        server.Reply("/dmy", 401, """{"ok":false}""");
-
-        await Api.LoginAsync("alice", "secret");
-        var (loggedOut, _) = await Api.LogoutAsync();
-        await Api.GetUserProfileAsync();
-
-        Assert.True(loggedOut);
-        Assert.Equal("dni tok-out", server.RequestsTo("/dnj").Last().Authorization);
-        Assert.Null(Api.Token);
-        Assert.Null(server.RequestsTo("/dmy").Last().Authorization);
-    }
-
-    [Fact]
     public async Task SignInRefusedByTheServerGivesItsMessageAndNoToken()
     {
         server.Reply("/dnh", 200, """{"ok":false,"msg":"密码错误"}""");

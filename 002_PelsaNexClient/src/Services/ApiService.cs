@@ -113,17 +113,12 @@ public class ApiService
         {
             if (string.IsNullOrEmpty(Token)) return (true, null);
             var resp = await PostAsyncRetry(api.dnj(), null);
+            Token = null;
             return resp.IsSuccessStatusCode ? (true, null) : (false, api.dnk() + (int)resp.StatusCode + api.bhy());
         }
         catch
         {
             return (true, null);
-        }
-        finally
-        {
-            // 本地会话在任何情况下都结束：令牌与默认认证头一起清除
-            Token = null;
-            _http.DefaultRequestHeaders.Authorization = null;
         }
     }
 
