@@ -486,11 +486,14 @@ namespace PelsaNex.Client.Services
             try
             {
                 // Cuts the four-character suffix when present so the bare name can be matched by
-                // Process.GetProcessesByName; any failure counts as not running.
+                // Process.GetProcessesByName; any failure counts as not running. The Process
+                // objects are only counted, so each is disposed at once.
                 var baseName = exeName.EndsWith(Helper.stru(2418997763), StringComparison.OrdinalIgnoreCase)
                     ? exeName[..^4]
                     : exeName;
-                return Process.GetProcessesByName(baseName).Length > 0;
+                var running = Process.GetProcessesByName(baseName);
+                foreach (var p in running) p.Dispose();
+                return running.Length > 0;
             }
             catch
             {

@@ -148,14 +148,8 @@ namespace PelsaNex.Client.Views
                 }
 
                 // Prunes names that no longer have a live process. ToList materialises the result
-                // first, so the removals below do not modify a collection being enumerated. Each
-                // Process returned by the lookup is disposed at once.
-                var stopped = _autoBoundProcs.Where(name =>
-                {
-                    var running = Process.GetProcessesByName(name.Replace(".exe", "", StringComparison.OrdinalIgnoreCase));
-                    foreach (var p in running) p.Dispose();
-                    return running.Length == 0;
-                }).ToList();
+                // first, so the removals below do not modify a collection being enumerated.
+                var stopped = _autoBoundProcs.Where(name => !CoreSchedulingService.IsProcessRunning(name)).ToList();
                 foreach (var name in stopped)
                     _autoBoundProcs.Remove(name);
 
@@ -544,6 +538,12 @@ namespace PelsaNex.Client.Views
                 return;
             }
 
+            // The selected CCD's mask when that index exists, otherwise all cores. With one CCD and
+            // _selectedCcd 1, AllCoreMask is used.
+            ulong ccdMask = _selectedCcd >= 0 && _topo.CcdMasks.Count > _selectedCcd
+                ? _topo.CcdMasks[_selectedCcd]
+                : _topo.AllCoreMask;
+
             // Attempt to bind to existing processes
             var existingProcs = Process.GetProcessesByName(procName);
             // With nothing running, binding is deferred: on Yes, the name is registered with the
@@ -553,9 +553,7 @@ namespace PelsaNex.Client.Views
                 if (System.Windows.MessageBox.Show($"{procName} 尚未启动。\n是否添加到监控名单，待其启动时自动锁定？", "添加到动态监控", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
                     // CCD mode watches the name on the selected CCD's cores, as the bind below does.
-                    ulong autoMask = _currentMode == SchedulerMode.Ccd && _selectedCcd >= 0 && _topo.CcdMasks.Count > _selectedCcd
-                        ? _topo.CcdMasks[_selectedCcd]
-                        : _topo.AllCoreMask;
+                    ulong autoMask = _currentMode == SchedulerMode.Ccd ? ccdMask : _topo.AllCoreMask;
                     SchedulerService.AddProcess(procName, autoMask);
                     StartWatchdog(procName, autoMask);
                     AddAutoLog($"🎯 {procName} 已添加监控名单, 等待启动");
@@ -573,11 +571,7 @@ namespace PelsaNex.Client.Views
                 }
                 else if (_currentMode == SchedulerMode.Ccd)
                 {
-                    // Uses the selected CCD's mask when that index exists, otherwise all cores.
-                    // With one CCD and _selectedCcd 1, AllCoreMask is used.
-                    mask = _selectedCcd >= 0 && _topo.CcdMasks.Count > _selectedCcd
-                        ? _topo.CcdMasks[_selectedCcd]
-                        : _topo.AllCoreMask;
+                    mask = ccdMask;
                 }
                 else
                 {
