@@ -693,7 +693,7 @@ namespace PelsaNex.Client.Views
             {
                 try
                 {
-                    var proc = Process.GetProcessById(pid);
+                    using var proc = Process.GetProcessById(pid);
                     // First clear thread affinity
                     CoreSchedulingUtils.ClearThreadAffinity(proc);
                     await CoreSchedulingService.Instance.BindingService.UnbindProcessAsync(proc, System.Threading.CancellationToken.None);
@@ -746,7 +746,7 @@ namespace PelsaNex.Client.Views
         {
             try
             {
-                var p = Process.GetProcessById(pid);
+                using var p = Process.GetProcessById(pid);
                 p.ProcessorAffinity = (IntPtr)CoreSchedulingUtils.FullCoreMask;
                 p.PriorityClass = ProcessPriorityClass.Normal;
                 p.Refresh();

@@ -96,6 +96,10 @@ namespace PelsaNex.Client.Views
                     Color.FromArgb(0x21, accent.R, accent.G, accent.B),
                     Color.FromArgb(0x0A, accent.R, accent.G, accent.B), 90);
 
+                // A card restyled while already selected still pulses its old effect, so that
+                // animation is cleared before the effect is replaced.
+                if (card.Effect is DropShadowEffect oldEffect)
+                    oldEffect.BeginAnimation(DropShadowEffect.OpacityProperty, null);
                 card.Effect = new DropShadowEffect
                 {
                     Color = accent,
@@ -129,7 +133,7 @@ namespace PelsaNex.Client.Views
                     numberLabel.Foreground = Brushes.White;
 
                 // Pulses the shadow opacity between 0.25 and 0.4, with 1.25 s each way and no end,
-                // until the unselected branch clears it.
+                // until the unselected branch or the next selected restyle clears it.
                 var dblAnim = new DoubleAnimation
                 {
                     From = 0.25,
@@ -234,7 +238,7 @@ namespace PelsaNex.Client.Views
             {
                 try
                 {
-                    Process p = Process.GetProcessById(pid);
+                    using Process p = Process.GetProcessById(pid);
                     string procName = p.ProcessName;
                     displayed.Add(procName);
                     IntPtr affinity = p.ProcessorAffinity;
@@ -259,7 +263,6 @@ namespace PelsaNex.Client.Views
                         groups[procName] = new List<(int pid, string cores, string priority)>();
                     }
                     groups[procName].Add((pid, coreStr, priStr));
-                    p.Dispose();
                 }
                 catch
                 {

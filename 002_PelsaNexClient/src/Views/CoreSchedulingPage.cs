@@ -92,13 +92,15 @@ namespace PelsaNex.Client.Views
                 // saved mask for the name, then from all cores; a zero result also falls back to
                 // all cores so the editor never opens with no core selected.
                 ulong currentMask;
-                var running = Process.GetProcessesByName(procName).FirstOrDefault();
+                var runningProcs = Process.GetProcessesByName(procName);
+                var running = runningProcs.FirstOrDefault();
                 if (running != null)
                 {
                     // ProcessorAffinity is an IntPtr bit mask, so it is widened through Int64 to
-                    // the ulong mask form used everywhere on this page.
-                    currentMask = (ulong)running.ProcessorAffinity.ToInt64();
-                    running.Dispose();
+                    // the ulong mask form used everywhere on this page. Every instance found is
+                    // disposed, also when the read throws.
+                    try { currentMask = (ulong)running.ProcessorAffinity.ToInt64(); }
+                    finally { foreach (var p in runningProcs) p.Dispose(); }
                 }
                 else
                 {
@@ -505,6 +507,7 @@ namespace PelsaNex.Client.Views
                             }
                             catch { }
                         }
+                        foreach (var proc in procs) proc.Dispose();
                     }
                     catch { }
                 }

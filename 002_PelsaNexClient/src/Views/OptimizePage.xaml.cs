@@ -347,7 +347,7 @@ namespace PelsaNex.Client.Views
                                 var setGuid = match.Groups[1].Value;
                                 var checkCmd = Sk.czz + setGuid + Sk.daa;
                                 var pInfo = new ProcessStartInfo { FileName = Sk.cid, Arguments = checkCmd, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-                                var p = System.Diagnostics.Process.Start(pInfo);
+                                using var p = System.Diagnostics.Process.Start(pInfo);
                                 if (p != null) { p.WaitForExit(10000); var o = p.StandardOutput.ReadToEnd(); string origVal = Sk.dcz; if (o.Contains(Sk.dab) || o.Contains(Sk.dac)) origVal = Sk.dab; else if (o.Contains(Sk.dda) || o.Contains(Sk.ddb)) origVal = Sk.dda; else if (o.Contains(Sk.ddc) || o.Contains(Sk.ddd)) origVal = Sk.ddc; backupList.Add(new BackupEntry { FullKey = Sk.dde + setGuid, Value = origVal, Type = Sk.bmz, Category = Sk.bsp }); powercfgCount++; }
                             }
                         }
@@ -360,7 +360,7 @@ namespace PelsaNex.Client.Views
                 try
                 {
                     var revInfo = new ProcessStartInfo { FileName = Sk.ddi, Arguments = Sk.ddj, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-                    var rp = System.Diagnostics.Process.Start(revInfo);
+                    using var rp = System.Diagnostics.Process.Start(revInfo);
                     if (rp != null) { rp.WaitForExit(10000); var ro = rp.StandardOutput.ReadToEnd(); string offVal = ro.Contains(Sk.ddk) ? Sk.ddk : Sk.ddl; backupList.Add(new BackupEntry { FullKey = Sk.ddm, Value = offVal, Type = Sk.bmz, Category = Sk.ddn }); WriteFileLog(Sk.ddo + offVal); }
                 }
                 catch (Exception ex2) { WriteFileLog(Sk.ddp + ex2.Message); }
@@ -378,7 +378,7 @@ namespace PelsaNex.Client.Views
                             {
                                 var target = qMatch.Groups[1].Value;
                                 var qInfo = new ProcessStartInfo { FileName = Sk.bsf, Arguments = Sk.ddr + target + Sk.dds, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-                                var qp = System.Diagnostics.Process.Start(qInfo);
+                                using var qp = System.Diagnostics.Process.Start(qInfo);
                                 if (qp != null) { qp.WaitForExit(15000); var qOut = qp.StandardOutput.ReadToEnd().Trim(); backupList.Add(new BackupEntry { FullKey = Sk.ddt + target, Value = qOut, Type = Sk.bmz, Category = Sk.ddu }); queryCount++; }
                             }
                         }
@@ -491,7 +491,7 @@ namespace PelsaNex.Client.Views
                 pInfo.CreateNoWindow = true;
                 pInfo.RedirectStandardOutput = true;
                 pInfo.RedirectStandardError = true;
-                var p = Process.Start(pInfo);
+                using var p = Process.Start(pInfo);
                 p?.WaitForExit(5000);
             }
             catch
@@ -604,6 +604,7 @@ namespace PelsaNex.Client.Views
                     foreach (var proc in runningProcs)
                     {
                         var nameLower = proc.ProcessName.ToLower();
+                        proc.Dispose();
                         if (competitorProcs.Contains(nameLower))
                             detectedCompetitors.Add(nameLower);
                     }
@@ -1044,7 +1045,7 @@ namespace PelsaNex.Client.Views
                                     RedirectStandardError = true
                                 };
 
-                                var p = Process.Start(pInfo);
+                                using var p = Process.Start(pInfo);
                                 if (p != null)
                                 {
                                     // 先开始读取输出再等待，输出多时管道写满也不会让进程卡住
@@ -1172,7 +1173,7 @@ namespace PelsaNex.Client.Views
                                             CreateNoWindow = true,
                                             RedirectStandardOutput = true
                                         };
-                                        var p = Process.Start(pInfo);
+                                        using var p = Process.Start(pInfo);
                                         if (p != null)
                                         {
                                             p.WaitForExit(10000);
@@ -1273,7 +1274,7 @@ namespace PelsaNex.Client.Views
                         try
                         {
                             var hpetP = new ProcessStartInfo { FileName = Sk.dbf, Arguments = Sk.ciu, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-                            var hp = Process.Start(hpetP);
+                            using var hp = Process.Start(hpetP);
                             if (hp != null) { hp.WaitForExit(10000); var hpetOut = hp.StandardOutput.ReadToEnd(); if (hpetOut.Contains(Sk.dbg)) { hpetOk++; WriteFileLog(Sk.dbh); } else { hpetFail++; WriteFileLog(Sk.dbi); } }
                             var (rt, rpVal) = RegistryHelper.ReadOriginal(Sk.dbj, Sk.dbk, Sk.dbl);
                             if (!string.IsNullOrEmpty(rpVal) && rpVal.Contains(Sk.dbg)) { hpetOk++; WriteFileLog(Sk.dbm); } else { hpetFail++; WriteFileLog(Sk.dbn); }
