@@ -10,12 +10,12 @@ class Program
 {
     static int Main(string[] args)
     {
-        Log($"=== PelsaNex 更新器 ===");
+        Log("=== PelsaNex 更新器 ===");
         Log($"启动时间: {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
 
         string? targetDir = null;
         string? sourceDir = null;
-        string? exeName = "PelsaNex.exe";
+        string exeName = "PelsaNex.exe";
         int waitPid = 0;
         string? restartArgs = null;
 
@@ -77,7 +77,7 @@ class Program
             {
                 var proc = Process.GetProcessById(waitPid);
                 proc.WaitForExit(30000);
-                Log($"进程已退出");
+                Log("进程已退出");
             }
             catch
             {
@@ -222,7 +222,7 @@ class Program
         catch { }
 
         // 重启主程序
-        var exePath = Path.Combine(targetDir, exeName!);
+        var exePath = Path.Combine(targetDir, exeName);
         if (File.Exists(exePath))
         {
             Log($"\n重启主程序: {exePath}");
