@@ -260,9 +260,9 @@ namespace PelsaNex.Client.Views
             // card is left unstyled.
             if (cb.Tag is int coreIdx && _coreCards.TryGetValue(coreIdx, out var card))
             {
-                // The style flag passed on is the negation of IsPCoreThread for this index.
-                bool isP = !CoreMaskMapper.IsPCoreThread(_topo, coreIdx);
-                UpdateCoreCardStyle(card, cb.IsChecked == true, isP);
+                // A thread that is not a P-core thread gets the E-core style.
+                bool isE = !CoreMaskMapper.IsPCoreThread(_topo, coreIdx);
+                UpdateCoreCardStyle(card, cb.IsChecked == true, isE);
             }
         }
 

@@ -37,7 +37,6 @@ namespace PelsaNex.Client.Views
         private bool _autoLogCollapsed;
         private string? _manualSelectedExe;
         private string? _manualSelectedName;
-        private int _boundPid;
         /// <summary>
         /// Starts with all 64 bits set, so every logical processor a `ulong` mask can address is
         /// included until this field is changed.
