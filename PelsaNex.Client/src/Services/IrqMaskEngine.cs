@@ -85,8 +85,8 @@ public static class IrqMaskEngine
         else if (topo.IsAmd && topo.CcdCount >= 2)
         {
             // ===== 策略2：AMD 多 CCD ⇒ NIC+GPU+KeyMouse 集中到 CCD1 的前 2 个物理核，游戏放 CCD0 =====
-            ulong ccd0 = (ulong)(topo.CcdMasks.Count > 0 ? topo.CcdMasks[0] : 0) & topo.AllCoreMask;
-            ulong ccd1 = (ulong)(topo.CcdMasks.Count > 1 ? topo.CcdMasks[1] : 0) & topo.AllCoreMask;
+            ulong ccd0 = (topo.CcdMasks.Count > 0 ? topo.CcdMasks[0] : 0) & topo.AllCoreMask;
+            ulong ccd1 = (topo.CcdMasks.Count > 1 ? topo.CcdMasks[1] : 0) & topo.AllCoreMask;
             // When ccd1 has usable cores, IRQ cores come from ccd1; when ccd1 is empty they fall
             // to ccd0. GameMask is ccd0 minus the IRQ cores in both cases.
             ulong gameCcd  = ccd1 != 0 ? ccd1 : ccd0;

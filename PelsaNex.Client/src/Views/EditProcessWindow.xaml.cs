@@ -756,7 +756,7 @@ public partial class EditProcessWindow : Window
         foreach (var cb in _coreBoxes)
         {
             // Unboxing requires the Tag to be an int, which CreatePhysCoreGroup always stores.
-            var bit = (int)((CheckBox)cb).Tag;
+            var bit = (int)cb.Tag;
             var isP = CoreMaskMapper.IsPCoreThread(_topo, bit);
             cb.IsChecked = isP;
             if (_coreCards.TryGetValue(bit, out var card))
@@ -777,7 +777,7 @@ public partial class EditProcessWindow : Window
     {
         foreach (var cb in _coreBoxes)
         {
-            var bit = (int)((CheckBox)cb).Tag;
+            var bit = (int)cb.Tag;
             var isE = !CoreMaskMapper.IsPCoreThread(_topo, bit);
             cb.IsChecked = isE;
             if (_coreCards.TryGetValue(bit, out var card))

@@ -968,7 +968,7 @@ namespace PelsaNex.Client.Views
                                     if (esControlsvc.Status != ServiceControllerStatus.Running)
                                     {
                                         WriteFileLog(Sk.cxn);
-                                        try { Registry.SetValue(Sk.cxo, Sk.cwh, (object)2, RegistryValueKind.DWord); } catch { }
+                                        try { Registry.SetValue(Sk.cxo, Sk.cwh, 2, RegistryValueKind.DWord); } catch { }
                                         try { esControlsvc.Start(); } catch (Exception sx) { WriteFileLog(Sk.cxp + sx.Message); }
                                         for (int i = 0; i < 10; i++)
                                         {
