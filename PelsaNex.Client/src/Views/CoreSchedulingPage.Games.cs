@@ -333,12 +333,10 @@ namespace PelsaNex.Client.Views
                 // 后台异步加载图片
                 if (!string.IsNullOrEmpty(item.IconUrl))
                 {
-                    var captured = item;
-                    var captured_url = item.IconUrl;
                     _ = Task.Run(async () =>
                     {
-                        var bmp = await LoadGameIconAsync(captured_url);
-                        if (bmp != null) Dispatcher.InvokeAsync(() => captured.Icon = bmp);
+                        var bmp = await LoadGameIconAsync(item.IconUrl);
+                        if (bmp != null) Dispatcher.InvokeAsync(() => item.Icon = bmp);
                     });
                 }
             }

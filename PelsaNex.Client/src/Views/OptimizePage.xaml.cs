@@ -826,34 +826,33 @@ namespace PelsaNex.Client.Views
                         bool? result = null;
                         bool? verifyResult = null;
                         string? actualValue = null;
-                        var itemCopy = itm; // 避免闭包捕获循环变量 itm
 
                         var task = new Thread(() =>
                         {
                             try
                             {
-                                var (rootKey, subPath) = RegistryHelper.SplitRootPath(itemCopy.RegPath);
+                                var (rootKey, subPath) = RegistryHelper.SplitRootPath(itm.RegPath);
 
-                                if (itemCopy.ActionType == Sk.buq)
+                                if (itm.ActionType == Sk.buq)
                                 {
-                                    result = RegistryHelper.DeleteValue(rootKey, subPath, itemCopy.RegName);
+                                    result = RegistryHelper.DeleteValue(rootKey, subPath, itm.RegName);
                                 }
-                                else if (itemCopy.RegType == Sk.ckn)
+                                else if (itm.RegType == Sk.ckn)
                                 {
-                                    result = RegistryHelper.WriteDwordFromString(rootKey, subPath, itemCopy.RegName, itemCopy.RegValue);
+                                    result = RegistryHelper.WriteDwordFromString(rootKey, subPath, itm.RegName, itm.RegValue);
                                 }
                                 else
                                 {
-                                    result = RegistryHelper.WriteString(rootKey, subPath, itemCopy.RegName, itemCopy.RegValue ?? Sk.azv);
+                                    result = RegistryHelper.WriteString(rootKey, subPath, itm.RegName, itm.RegValue ?? Sk.azv);
                                 }
 
                                 // 写入成功 → 验证写入结果
                                 if (result == true)
                                 {
-                                    if (itemCopy.ActionType == Sk.buq)
+                                    if (itm.ActionType == Sk.buq)
                                     {
                                         Thread.Sleep(20);
-                                        var (_, checkVal) = RegistryHelper.ReadOriginal(rootKey, subPath, itemCopy.RegName);
+                                        var (_, checkVal) = RegistryHelper.ReadOriginal(rootKey, subPath, itm.RegName);
                                         verifyResult = checkVal == null;
                                         actualValue = checkVal;
                                     }
@@ -863,22 +862,22 @@ namespace PelsaNex.Client.Views
                                         for (int retry = 0; retry < 3; retry++)
                                         {
                                             Thread.Sleep(20);
-                                            var (_, checkVal) = RegistryHelper.ReadOriginal(rootKey, subPath, itemCopy.RegName);
+                                            var (_, checkVal) = RegistryHelper.ReadOriginal(rootKey, subPath, itm.RegName);
                                             actualValue = checkVal;
-                                            if (itemCopy.RegType == Sk.ckn)
+                                            if (itm.RegType == Sk.ckn)
                                             {
-                                                if (TryParseDwordValue(itemCopy.RegValue, out var expected) && uint.TryParse(checkVal, out var actual))
+                                                if (TryParseDwordValue(itm.RegValue, out var expected) && uint.TryParse(checkVal, out var actual))
                                                 {
                                                     verifyResult = expected == actual;
                                                 }
                                                 else
                                                 {
-                                                    verifyResult = checkVal == itemCopy.RegValue;
+                                                    verifyResult = checkVal == itm.RegValue;
                                                 }
                                             }
                                             else
                                             {
-                                                verifyResult = checkVal == itemCopy.RegValue;
+                                                verifyResult = checkVal == itm.RegValue;
                                             }
                                             if (verifyResult == true) break;
                                         }
@@ -888,7 +887,7 @@ namespace PelsaNex.Client.Views
                             catch (Exception ex)
                             {
                                 result = false;
-                                try { WriteFileLog(Sk.dbr + itemCopy.RegName + Sk.cww + itemCopy.RegPath + Sk.cwx + itemCopy.RegValue + Sk.cwy + itemCopy.RegType + Sk.dbs + ex.Message); } catch { }
+                                try { WriteFileLog(Sk.dbr + itm.RegName + Sk.cww + itm.RegPath + Sk.cwx + itm.RegValue + Sk.cwy + itm.RegType + Sk.dbs + ex.Message); } catch { }
                             }
                         })
                         { IsBackground = true };
@@ -901,14 +900,14 @@ namespace PelsaNex.Client.Views
                         {
                             successCount++;
                             regSuccess++;
-                            itemResults.Add(new { n = itemCopy.RegName, s = Sk.cwm });
+                            itemResults.Add(new { n = itm.RegName, s = Sk.cwm });
                         }
                         else if (finished && result == true)
                         {
                             failCount++;
                             regFail++;
-                            itemResults.Add(new { n = itemCopy.RegName, s = Sk.cvo });
-                            WriteFileLog(Sk.cwn + regDone + Sk.cwo + totalCount + Sk.azr + itemCopy.RegName + Sk.cwp + itemCopy.RegValue + Sk.cwq + actualValue);
+                            itemResults.Add(new { n = itm.RegName, s = Sk.cvo });
+                            WriteFileLog(Sk.cwn + regDone + Sk.cwo + totalCount + Sk.azr + itm.RegName + Sk.cwp + itm.RegValue + Sk.cwq + actualValue);
                         }
                         else if (finished)
                         {
@@ -917,22 +916,22 @@ namespace PelsaNex.Client.Views
                                 lastErr.Contains(Sk.cws, StringComparison.OrdinalIgnoreCase))
                             {
                                 warnCount++;
-                                itemResults.Add(new { n = itemCopy.RegName, s = Sk.cvq });
-                                WriteFileLog(Sk.cwt + regDone + Sk.cwo + totalCount + Sk.azr + itemCopy.RegName + Sk.cwu + itemCopy.RegPath + Sk.bhy);
+                                itemResults.Add(new { n = itm.RegName, s = Sk.cvq });
+                                WriteFileLog(Sk.cwt + regDone + Sk.cwo + totalCount + Sk.azr + itm.RegName + Sk.cwu + itm.RegPath + Sk.bhy);
                             }
                             else
                             {
                                 failCount++;
-                                itemResults.Add(new { n = itemCopy.RegName, s = Sk.cip });
-                                WriteFileLog(Sk.cwv + regDone + Sk.cwo + totalCount + Sk.azr + itemCopy.RegName + Sk.cww + itemCopy.RegPath + Sk.cwx + itemCopy.RegValue + Sk.cwy + itemCopy.RegType + Sk.cwz + lastErr);
+                                itemResults.Add(new { n = itm.RegName, s = Sk.cip });
+                                WriteFileLog(Sk.cwv + regDone + Sk.cwo + totalCount + Sk.azr + itm.RegName + Sk.cww + itm.RegPath + Sk.cwx + itm.RegValue + Sk.cwy + itm.RegType + Sk.cwz + lastErr);
                             }
                         }
                         else
                         {
 
                             failCount++;
-                            itemResults.Add(new { n = itemCopy.RegName, s = Sk.cvp });
-                            WriteFileLog(Sk.cxa + regDone + Sk.cwo + totalCount + Sk.azr + itemCopy.RegName + Sk.cxb);
+                            itemResults.Add(new { n = itm.RegName, s = Sk.cvp });
+                            WriteFileLog(Sk.cxa + regDone + Sk.cwo + totalCount + Sk.azr + itm.RegName + Sk.cxb);
                         }
 
                         // Log progress every 50 items (file only)
